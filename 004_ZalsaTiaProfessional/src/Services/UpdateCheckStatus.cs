@@ -1,0 +1,8 @@
+namespace ZalsaTia.Professional.Services;
+
+public enum UpdateCheckStatus
+{
+    Unavailable,
+    UpToDate,
+    UpdateAvailable
+}
