@@ -9,7 +9,7 @@ public sealed record PlayableMediaSource(string DisplayName, string Location, Me
         ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
         // Lowercased so ".ZIP" and ".zip" both select the archive kind and the same capabilities.
         string extension = Path.GetExtension(filePath).ToLowerInvariant();
-        MediaSourceKind kind = extension == ".zip" ? MediaSourceKind.BundledArchive : MediaSourceKind.DirectFile;
+        MediaSourceKind kind = extension == ".zip" ? MediaSourceKind.KaraokeZip : MediaSourceKind.LocalFile;
         // Source label is the library folder's own name; trimming the trailing separator first
         // stops GetFileName returning empty for roots like "Songs/". Without a library root the
         // label is "File".

@@ -37,8 +37,8 @@ public sealed class CdgRenderer
 
     private void RenderBitmap()
     {
-        // Change tracking is left as it is because the whole frame is copied every time anyway.
-        _decoder.RenderVisibleFrame(_frameBuffer, CdgPixelFormat.Bgra32, resetChangeTracking: false);
+        // The whole visible frame is copied every time.
+        _decoder.RenderVisibleFrame(_frameBuffer, CdgPixelFormat.Bgra32);
         // The stride is 288 pixels times 4 bytes of BGRA, which is 1152 bytes per row.
         _bitmap.WritePixels(new Int32Rect(0, 0, 288, 192), _frameBuffer, 288 * 4, 0);
     }
