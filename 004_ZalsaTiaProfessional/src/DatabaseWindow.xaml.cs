@@ -646,9 +646,9 @@ public partial class DatabaseWindow : Window
     /// </summary>
     private void SelectDatabase(string databasePath, string statusPrefix)
     {
-        var selectedDatabase = _settings.GetOrAddDatabaseProfile(databasePath);
-        _libraryIndexService.SetDatabasePath(selectedDatabase.DatabasePath);
+        _libraryIndexService.SetDatabasePath(databasePath);
         _libraryIndexService.EnsureInitialized();
+        var selectedDatabase = _settings.GetOrAddDatabaseProfile(databasePath);
 
         if (!_databaseProfiles.Any(profile => string.Equals(profile.DatabasePath, selectedDatabase.DatabasePath, StringComparison.OrdinalIgnoreCase)))
         {

@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         return (PlaybackDisplayComboBox.SelectedItem as PlaybackDisplayOption)?.DeviceName
                ?? _settings.PlaybackDisplayDeviceName;
     }
-    private static string ResolveBackgroundImagePath(string configuredPath)
+    private static string? ResolveBackgroundImagePath(string? configuredPath)
     {
         if (!string.IsNullOrWhiteSpace(configuredPath) && File.Exists(configuredPath))
         {

@@ -144,7 +144,7 @@ public partial class MainWindow : Window
         UpdatePlaylistButtons();
         // Durations are filled in the background after the grid is shown. Each read that succeeds
         // saves the playlist again.
-        foreach (var entry in _playlistEntries.Where(entry => entry.SourceType == PlaylistSourceType.Library && entry.DurationSeconds <= 0))
+        foreach (var entry in _playlistEntries.Where(entry => entry.SourceType == PlaylistSourceType.LocalFile && entry.DurationSeconds <= 0))
         {
             _ = PopulatePlaylistDurationAsync(entry);
         }
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
 
     private async Task PopulatePlaylistDurationAsync(PlaylistEntry entry)
     {
-        if (entry.SourceType != PlaylistSourceType.Library || entry.DurationSeconds > 0 ||
+        if (entry.SourceType != PlaylistSourceType.LocalFile || entry.DurationSeconds > 0 ||
             string.IsNullOrWhiteSpace(entry.FilePath) || !File.Exists(entry.FilePath))
         {
             return;
@@ -615,7 +615,7 @@ public partial class MainWindow : Window
     private void SetSelectedPlaylistTrackFavorite(bool isFavorite)
     {
         var libraryEntries = GetSelectedPlaylistEntries()
-            .Where(entry => entry.SourceType == PlaylistSourceType.Library && !string.IsNullOrWhiteSpace(entry.FilePath))
+            .Where(entry => entry.SourceType == PlaylistSourceType.LocalFile && !string.IsNullOrWhiteSpace(entry.FilePath))
             .ToList();
         if (libraryEntries.Count == 0)
         {

@@ -27,7 +27,7 @@ public partial class MainWindow : Window
         // Only library tracks with a file path can be marked bad, because the bad flag is stored
         // per file path in the library index; other entries in the selection are ignored.
         List<PlaylistEntry> selectedEntries = GetSelectedPlaylistEntries()
-            .Where(entry => entry.SourceType == PlaylistSourceType.Library
+            .Where(entry => entry.SourceType == PlaylistSourceType.LocalFile
                 && !string.IsNullOrWhiteSpace(entry.FilePath))
             .ToList();
         if (selectedEntries.Count == 0)
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         {
             importedEntries = _playlistService.Import(dialog.FileName);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
         {
             MessageBox.Show(
                 this,
@@ -209,7 +209,7 @@ public partial class MainWindow : Window
 
         // Library entries without a known duration get it filled in the background; these tasks
         // are not awaited.
-        foreach (PlaylistEntry entry in _playlistEntries.Where(entry => entry.SourceType == PlaylistSourceType.Library && entry.DurationSeconds <= 0))
+        foreach (PlaylistEntry entry in _playlistEntries.Where(entry => entry.SourceType == PlaylistSourceType.LocalFile && entry.DurationSeconds <= 0))
         {
             _ = PopulatePlaylistDurationAsync(entry);
         }
@@ -320,7 +320,7 @@ public partial class MainWindow : Window
         // Key changes are limited to -5..+5 semitones here and in every other path that sets them.
         entry.KeyChange = Math.Clamp(entry.KeyChange, -5, 5);
         entry.TempoChangePercent = NormalizeTempoChange(entry.TempoChangePercent);
-        if (entry.SourceType == PlaylistSourceType.Library && !string.IsNullOrWhiteSpace(entry.FilePath))
+        if (entry.SourceType == PlaylistSourceType.LocalFile && !string.IsNullOrWhiteSpace(entry.FilePath))
         {
             entry.IsFavorite = _libraryIndexService.IsFavorite(entry.FilePath);
         }
@@ -349,7 +349,7 @@ public partial class MainWindow : Window
 
     private static string GetTrackCommentSourceReference(PlaylistEntry entry)
     {
-        return entry.SourceType == PlaylistSourceType.Library
+        return entry.SourceType == PlaylistSourceType.LocalFile
             ? entry.FilePath
             : entry.SourceReference;
     }
@@ -363,7 +363,7 @@ public partial class MainWindow : Window
 
         // Library paths compare without case, matching file paths on Windows; other references
         // compare exactly.
-        StringComparison comparison = left.SourceType == PlaylistSourceType.Library
+        StringComparison comparison = left.SourceType == PlaylistSourceType.LocalFile
             ? StringComparison.OrdinalIgnoreCase
             : StringComparison.Ordinal;
         return string.Equals(

@@ -131,7 +131,7 @@ public partial class MainWindow : Window
                 break;
             }
             case "volume":
-                if (request.Volume is not int volume || volume < 0 || volume > MaximumTempoChangePercent)
+                if (request.Volume is not int volume || volume < 0 || volume > 100)
                 {
                     return false;
                 }
@@ -272,7 +272,7 @@ public partial class MainWindow : Window
                 // AddPlaylistEntry can decline without signalling failure. The count check turns
                 // that into a refused command, and in that case the singer is not recorded.
                 var beforeCount = _playlistEntries.Count;
-                AddPlaylistEntry(track.FilePath, singerName);
+                AddPlaylistEntry(track.FilePath, singerName, 0, 0, fromWebRemote: true);
                 if (_playlistEntries.Count != beforeCount + 1)
                 {
                     return false;
@@ -387,7 +387,7 @@ public partial class MainWindow : Window
             _settings.LastUpdateCheckUtc.Value > now ||
             now - _settings.LastUpdateCheckUtc.Value >= AutomaticUpdateCheckInterval)
         {
-            await CheckForUpdatesAsync(silentWhenCurrent: false);
+            await CheckForUpdatesAsync(silentWhenCurrent: true);
         }
     }
 

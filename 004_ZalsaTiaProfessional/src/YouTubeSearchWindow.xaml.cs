@@ -246,7 +246,7 @@ public partial class YouTubeSearchWindow : Window
 
         // The singer dialog is prefilled with the initial singer name; a cancelled dialog adds
         // nothing.
-        var singerWindow = new SingerNameWindow(_getKnownSingers(), "Add Singer", $"Add singer for {result.Title}", _initialSingerName, 0, 0, false, true)
+        var singerWindow = new SingerNameWindow(_getKnownSingers(), "Add Singer", $"Add singer for {result.Title}", _initialSingerName, 0, 0, false, false)
         {
             Owner = this
         };

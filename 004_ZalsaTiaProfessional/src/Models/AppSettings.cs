@@ -1,4 +1,4 @@
-using ZalsaTia.Professional.Core.Models;
+using System.IO;
 
 namespace ZalsaTia.Professional.Models;
 
