@@ -17,7 +17,7 @@ public sealed class CdgPlaybackSession : IDisposable
     private readonly PeakMeterWaveProvider _peakMeter;
     private readonly WaveOutEvent _waveOut;
     private readonly DispatcherTimer _timer;
-    private readonly CdgRenderer _renderer;
+    private readonly CdgRenderer? _renderer;
     private readonly CdgPlaybackClock _playbackClock;
     private readonly TimeSpan _startCueTime;
     private bool _completionRaised;
@@ -25,14 +25,15 @@ public sealed class CdgPlaybackSession : IDisposable
 
     public CdgPlaybackSession(
         string mp3Path,
-        string cdgPath,
+        string? cdgPath,
         int keyChange,
         int tempoChangePercent,
         bool autoQueueEnabled,
         int autoQueueSeconds,
         string? audioOutputDeviceName)
     {
-        _renderer = new CdgRenderer(cdgPath);
+        // Without a CDG file (an MP3 alone) the same audio chain plays with no graphics.
+        _renderer = cdgPath is null ? null : new CdgRenderer(cdgPath);
         _audioFileReader = new AudioFileReader(mp3Path);
         // The cue start is fixed once and is where Stop returns to, not zero.
         _startCueTime = GetCueStartTime(autoQueueEnabled, autoQueueSeconds, _audioFileReader.TotalTime);
@@ -60,7 +61,7 @@ public sealed class CdgPlaybackSession : IDisposable
         _timer.Tick += OnTimerTick;
     }
 
-    public CdgRenderer Renderer => _renderer;
+    public CdgRenderer? Renderer => _renderer;
     public bool IsPlaying => !_isDisposed && _waveOut.PlaybackState == PlaybackState.Playing;
     public TimeSpan CurrentTime => GetSynchronizedSourceTime();
     public TimeSpan Duration => _audioFileReader.TotalTime;
@@ -220,7 +221,7 @@ public sealed class CdgPlaybackSession : IDisposable
         // Lyric graphics advance at 300 packets per second, so 12.5 seconds of source audio maps
         // to packet 3750.
         var targetPacket = (int)Math.Round(GetSynchronizedSourceTime().TotalSeconds * PacketsPerSecond);
-        _renderer.SeekToPacket(targetPacket);
+        _renderer?.SeekToPacket(targetPacket);
     }
 
     private void Reposition(TimeSpan sourcePosition, bool resumePlayback)
