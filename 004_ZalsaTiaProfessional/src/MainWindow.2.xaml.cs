@@ -54,12 +54,23 @@ public partial class MainWindow : Window
         _settings.PlaybackDisplayDeviceName = selectedDisplay.DeviceName;
     }
 
+    private void LoadPlaybackDisplays()
+    {
+        _playbackDisplays.Clear();
+        foreach (var display in _displayCatalog.GetDisplays())
+        {
+            _playbackDisplays.Add(new PlaybackDisplayOption { DeviceName = display.DeviceName, DisplayName = display.DisplayName });
+        }
+    }
+
     private string GetSelectedPlaybackDisplayDeviceName()
     {
         // Falls back to the saved setting when nothing is selected in the combo box.
         return (PlaybackDisplayComboBox.SelectedItem as PlaybackDisplayOption)?.DeviceName
                ?? _settings.PlaybackDisplayDeviceName;
     }
+    private string? _backgroundImagePath;
+
     private static string? ResolveBackgroundImagePath(string? configuredPath)
     {
         if (!string.IsNullOrWhiteSpace(configuredPath) && File.Exists(configuredPath))
@@ -134,6 +145,21 @@ public partial class MainWindow : Window
             allowDuplicateWithoutPrompt: fromWebRemote, resolveRequest: !fromWebRemote);
         // Local files start with a duration of 0, which is filled in afterwards by this call.
         PopulatePlaylistDurationAsync(entry);
+    }
+
+    /// <summary>
+    /// The Source column: a library file shows its library folder's name, as the core's media
+    /// source labels it, and any other file "File".
+    /// </summary>
+    private string ResolvePlaylistEntrySourceDisplay(PlaylistSourceType sourceType, string sourceReference, string? filePath)
+    {
+        return sourceType switch
+        {
+            PlaylistSourceType.YouTube => "YouTube",
+            PlaylistSourceType.Request => "Online Request",
+            _ when string.IsNullOrWhiteSpace(filePath) => "File",
+            _ => Core.Media.PlayableMediaSource.FromFile(filePath, _libraryIndexService.GetLibraryRoot(filePath)).SourceLabel
+        };
     }
 
     private void AddYouTubePlaylistEntry(YouTubeVideoSearchResult result, string singerName)

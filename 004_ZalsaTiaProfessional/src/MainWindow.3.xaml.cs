@@ -3,7 +3,9 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.IO;
 using ZalsaTia.Professional.Models;
 using ZalsaTia.Professional.Services;
@@ -95,6 +97,167 @@ public partial class MainWindow : Window
             _playlistDragSource = null;
             HidePlaylistDropIndicator();
         }
+    }
+
+    private Point _playlistDragStartPoint;
+    private PlaylistEntry? _playlistDragSource;
+    private double _playlistColumnDragStartX;
+
+    /// <summary>
+    /// Walks up from an element to the nearest ancestor of the given type; text runs, which are
+    /// not visuals, are climbed through the logical tree.
+    /// </summary>
+    private static T? FindVisualParent<T>(DependencyObject? child) where T : DependencyObject
+    {
+        while (child is not null and not T)
+        {
+            child = child is Visual or System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(child)
+                : LogicalTreeHelper.GetParent(child);
+        }
+
+        return child as T;
+    }
+
+    /// <summary>
+    /// Where a dragged entry would land: before the row under the pointer, or after it in the
+    /// row's lower half; below the last row it goes to the end. Also gives the indicator's top.
+    /// </summary>
+    private (int Index, double Top) GetPlaylistDropTarget(DragEventArgs e)
+    {
+        if (FindVisualParent<DataGridRow>(e.OriginalSource as DependencyObject) is { Item: PlaylistEntry entry } row &&
+            _playlistEntries.IndexOf(entry) is var index and >= 0)
+        {
+            var rowTop = row.TranslatePoint(new Point(0, 0), PlaylistDataGrid).Y;
+            var lowerHalf = e.GetPosition(row).Y > row.ActualHeight / 2;
+            return lowerHalf ? (index + 1, rowTop + row.ActualHeight) : (index, rowTop);
+        }
+
+        var lastRow = _playlistEntries.Count == 0
+            ? null
+            : PlaylistDataGrid.ItemContainerGenerator.ContainerFromItem(_playlistEntries[^1]) as DataGridRow;
+        var bottom = lastRow is null
+            ? PlaylistDataGrid.ColumnHeaderHeight
+            : lastRow.TranslatePoint(new Point(0, lastRow.ActualHeight), PlaylistDataGrid).Y;
+        return (_playlistEntries.Count, bottom);
+    }
+
+    private void PlaylistDataGrid_DragOver(object sender, DragEventArgs e)
+    {
+        if (e.Data.GetData(typeof(PlaylistEntry)) is not PlaylistEntry)
+        {
+            e.Effects = DragDropEffects.None;
+            HidePlaylistDropIndicator();
+            e.Handled = true;
+            return;
+        }
+
+        e.Effects = DragDropEffects.Move;
+        PlaylistDropIndicator.Margin = new Thickness(0, Math.Max(0, GetPlaylistDropTarget(e).Top - 1), 0, 0);
+        PlaylistDropIndicator.Visibility = Visibility.Visible;
+        e.Handled = true;
+    }
+
+    private void PlaylistDataGrid_DragLeave(object sender, DragEventArgs e)
+    {
+        HidePlaylistDropIndicator();
+    }
+
+    /// <summary>
+    /// Moves the dragged entry to the marked place and keeps it selected.
+    /// </summary>
+    private void PlaylistDataGrid_Drop(object sender, DragEventArgs e)
+    {
+        HidePlaylistDropIndicator();
+        if (e.Data.GetData(typeof(PlaylistEntry)) is not PlaylistEntry entry || !_playlistEntries.Contains(entry))
+        {
+            return;
+        }
+
+        e.Handled = true;
+        var currentIndex = _playlistEntries.IndexOf(entry);
+        var targetIndex = GetPlaylistDropTarget(e).Index;
+        // Taking the entry out first shifts every later place up by one.
+        if (targetIndex > currentIndex)
+        {
+            targetIndex--;
+        }
+
+        if (targetIndex == currentIndex)
+        {
+            return;
+        }
+
+        _playlistEntries.Move(currentIndex, targetIndex);
+        RenumberPlaylist();
+        SavePlaylist();
+        PlaylistDataGrid.SelectedItem = entry;
+        UpdatePlaylistButtons();
+    }
+
+    private void HidePlaylistDropIndicator()
+    {
+        PlaylistDropIndicator.Visibility = Visibility.Collapsed;
+    }
+
+    private void PlaylistDataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        SelectedFileTextBlock.Text = PlaylistDataGrid.SelectedItem is PlaylistEntry entry
+            ? (string.IsNullOrWhiteSpace(entry.FilePath) ? entry.TrackTitle : entry.FilePath)
+            : "No file selected";
+        UpdatePlaybackKeyEditor();
+        UpdatePlaylistButtons();
+    }
+
+    /// <summary>
+    /// While a column header is dragged, a line follows the pointer over the grid.
+    /// </summary>
+    private void PlaylistDataGrid_ColumnHeaderDragStarted(object? sender, DragStartedEventArgs e)
+    {
+        var header = FindVisualParent<DataGridColumnHeader>(e.OriginalSource as DependencyObject);
+        _playlistColumnDragStartX = (header?.TranslatePoint(new Point(0, 0), PlaylistDataGrid).X ?? 0) + e.HorizontalOffset;
+        PlaylistColumnDropIndicator.Margin = new Thickness(_playlistColumnDragStartX, 0, 0, 0);
+        PlaylistColumnDropIndicator.Visibility = Visibility.Visible;
+    }
+
+    private void PlaylistDataGrid_ColumnHeaderDragDelta(object? sender, DragDeltaEventArgs e)
+    {
+        PlaylistColumnDropIndicator.Margin = new Thickness(Math.Max(0, _playlistColumnDragStartX + e.HorizontalChange), 0, 0, 0);
+    }
+
+    private void PlaylistDataGrid_ColumnHeaderDragCompleted(object? sender, DragCompletedEventArgs e)
+    {
+        PlaylistColumnDropIndicator.Visibility = Visibility.Collapsed;
+    }
+
+    private void PlaylistDataGrid_ColumnReordered(object? sender, DataGridColumnEventArgs e)
+    {
+        SavePlaylistColumnDisplayIndexes();
+    }
+
+    /// <summary>
+    /// A single selected request shows the request actions; anything else shows the track
+    /// actions. The played, edit and remove items always show.
+    /// </summary>
+    private void PlaylistContextMenu_Opened(object sender, RoutedEventArgs e)
+    {
+        var isRequest = GetSingleSelectedRequestEntry() is not null;
+        foreach (var item in new Control[] { RequestLibrarySearchMenuItem, RequestYouTubeSearchMenuItem, RequestChooseFileMenuItem, RejectRequestMenuItem, RequestContextMenuSeparator })
+        {
+            item.Visibility = isRequest ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        foreach (var item in new Control[] { PlayNextMenuItem, MarkFavoriteMenuItem, UnmarkFavoriteMenuItem, MarkBadMenuItem, StandardContextMenuSeparator })
+        {
+            item.Visibility = isRequest ? Visibility.Collapsed : Visibility.Visible;
+        }
+    }
+
+    private void UpdateFairPlaylistRotationLabel()
+    {
+        PlaylistQueueModeTextBlock.Text = _settings.UseFairPlaylistRotation
+            ? "Queue: fair rotation"
+            : "Queue: in order";
     }
 
     private async void PlaylistDataGridRow_MouseDoubleClick(object sender, MouseButtonEventArgs e)

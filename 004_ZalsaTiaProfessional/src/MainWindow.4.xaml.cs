@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -22,6 +23,70 @@ namespace ZalsaTia.Professional;
 
 public partial class MainWindow : Window
 {
+    private const int MaximumTempoChangePercent = 100;
+    /// <summary>A minute covers any intro; the track's own length caps the cue as well.</summary>
+    private const int MaximumAutoQueueSeconds = 60;
+    private bool _suppressPlaybackKeyChange;
+    private bool _suppressPlaybackTempoChange;
+    private bool _suppressAutoQueueSecondsChange;
+    private bool _suppressMasterVolumeChange;
+    private bool _suppressBackgroundMusicVolumeChange;
+    private bool _isMonitorMuted;
+
+    /// <summary>
+    /// Reads the settings and pushes them into the controls through the same methods that keep
+    /// them in line later; change handlers that fire meanwhile see _isInitializing. An online
+    /// request session that ran out while the program was closed is cleared here.
+    /// </summary>
+    private void LoadSettings()
+    {
+        _settings = _settingsService.Load();
+        if (!string.IsNullOrWhiteSpace(_settings.LastUsedDatabasePath))
+        {
+            _libraryIndexService.SetDatabasePath(_settings.LastUsedDatabasePath);
+        }
+
+        // The host token is not in the settings file; it is kept protected for this user.
+        _settings.OnlineRequests.HostToken = new OnlineRequestCredentialStore().Load();
+        if (_onlineRequestSessionCleanupService.ClearIfExpired(_settings))
+        {
+            _settingsService.Save(_settings);
+        }
+
+        _backgroundImagePath = ResolveBackgroundImagePath(_settings.PlaybackBackgroundImagePath);
+        UpdatePreviewBackgroundImage();
+        SelectPlaybackDisplay(_settings.PlaybackDisplayDeviceName ?? string.Empty);
+        SetMasterVolumeControls();
+        SetBackgroundMusicVolumeControls();
+        SetPlaylistColumnVisibilityControls();
+        ApplyPlaylistColumnDisplayIndexes();
+        LoadStoredSingerNames();
+        UpdatePlaybackModeMenu();
+        AutoRemoveCompletedCheckBox.IsChecked = _settings.AutoRemoveCompletedPlaylistEntries;
+        StoreSingerNamesCheckBox.IsChecked = _settings.StoreSingerNames;
+        FairPlaylistRotationCheckBox.IsChecked = _settings.UseFairPlaylistRotation;
+        UpdateFairPlaylistRotationLabel();
+        NextSingerOverlayCheckBox.IsChecked = _settings.ShowNextSingerOverlay;
+        AutoQueueCheckBox.IsChecked = _settings.KaraokeAutoQueueEnabled;
+        SetAutoQueueSecondsText(Math.Clamp(_settings.KaraokeAutoQueueSeconds, 0, MaximumAutoQueueSeconds));
+        UpdateAutoQueueSecondsState();
+        BackgroundPlaylistAutoplayCheckBox.IsChecked = _settings.BackgroundPlaylistAutoplayEnabled;
+    }
+
+    private void BadTracksMenuItem_Click(object? sender, RoutedEventArgs e)
+    {
+        var badTracks = _libraryIndexService.GetBadTracks();
+        MessageBox.Show(
+            this,
+            badTracks.Count == 0
+                ? "No tracks are marked bad."
+                : $"These tracks are marked bad and left out of searches. The list is also kept in {AppPaths.BadTracksListPath}.\n\n"
+                  + string.Join("\n", badTracks.Select(track => track.FilePath)),
+            "Bad Tracks",
+            MessageBoxButton.OK,
+            MessageBoxImage.Information);
+    }
+
     private void SetSelectedPlaylistTrackBad(bool isBad)
     {
         // Only library tracks with a file path can be marked bad, because the bad flag is stored
@@ -581,6 +646,51 @@ public partial class MainWindow : Window
         column.Visibility = isVisible ? Visibility.Visible : Visibility.Collapsed;
     }
 
+    /// <summary>
+    /// The five boxes are read again together and the hidden list rebuilt from them.
+    /// </summary>
+    private void PlaylistColumnVisibilityCheckBox_Changed(object sender, RoutedEventArgs e)
+    {
+        if (_isInitializing)
+        {
+            return;
+        }
+
+        _settings.HiddenPlaylistColumns = new (CheckBox Box, string Key)[]
+            {
+                (PlaylistCommentColumnCheckBox, "Comment"),
+                (PlaylistDurationColumnCheckBox, "Duration"),
+                (PlaylistKeyColumnCheckBox, "Key"),
+                (PlaylistSourceColumnCheckBox, "Source"),
+                (PlaylistTempoColumnCheckBox, "Tempo")
+            }
+            .Where(item => item.Box.IsChecked != true)
+            .Select(item => item.Key)
+            .ToList();
+        SetPlaylistColumnVisibilityControls();
+        _settingsService.Save(_settings);
+    }
+
+    private void MasterVolumeSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+    {
+        if (_suppressMasterVolumeChange)
+        {
+            return;
+        }
+
+        _settings.MasterVolumePercent = (int)Math.Round(e.NewValue);
+        MasterVolumeValueTextBlock.Text = $"{_settings.MasterVolumePercent}%";
+        ApplyMasterVolume();
+        _settingsService.Save(_settings);
+    }
+
+    private void MonitorMuteButton_Click(object sender, RoutedEventArgs e)
+    {
+        _isMonitorMuted = !_isMonitorMuted;
+        UpdateMonitorMuteButton();
+        ApplyMasterVolume();
+    }
+
     private void ApplyMasterVolume()
     {
         _mediaWindow?.SetMasterVolume(GetEffectiveMasterVolumePercent());
@@ -687,6 +797,92 @@ public partial class MainWindow : Window
         }
 
         SetAutoQueueSecondsText(normalizedValue);
+    }
+
+    private int GetEffectiveAutoQueueSeconds()
+    {
+        return int.TryParse(AutoQueueSecondsTextBox.Text, out int seconds)
+            ? Math.Clamp(seconds, 0, MaximumAutoQueueSeconds)
+            : Math.Clamp(_settings.KaraokeAutoQueueSeconds, 0, MaximumAutoQueueSeconds);
+    }
+
+    private void SetAutoQueueSecondsText(int seconds)
+    {
+        _suppressAutoQueueSecondsChange = true;
+        AutoQueueSecondsTextBox.Text = seconds.ToString(CultureInfo.InvariantCulture);
+        _suppressAutoQueueSecondsChange = false;
+    }
+
+    private void UpdateAutoQueueSecondsState()
+    {
+        AutoQueueSecondsTextBox.IsEnabled = AutoQueueCheckBox.IsChecked == true;
+    }
+
+    /// <summary>
+    /// Partial input, such as an empty box or a lone sign, waits until it reads as a number.
+    /// </summary>
+    private void PlaybackKeyTextBox_TextChanged(object sender, TextChangedEventArgs e)
+    {
+        if (!_suppressPlaybackKeyChange && int.TryParse(PlaybackKeyTextBox.Text, out int keyChange))
+        {
+            ApplyPlaybackKeyChange(keyChange, fromTextBox: true);
+        }
+    }
+
+    private void IncreasePlaybackKeyButton_Click(object sender, RoutedEventArgs e)
+    {
+        ApplyPlaybackKeyChange(ParsePlaybackKeyTextBoxValue() + 1);
+    }
+
+    private void DecreasePlaybackKeyButton_Click(object sender, RoutedEventArgs e)
+    {
+        ApplyPlaybackKeyChange(ParsePlaybackKeyTextBoxValue() - 1);
+    }
+
+    private void PlaybackTempoTextBox_TextChanged(object sender, TextChangedEventArgs e)
+    {
+        if (!_suppressPlaybackTempoChange && int.TryParse(PlaybackTempoTextBox.Text, out int tempoChangePercent))
+        {
+            ApplyPlaybackTempoChange(tempoChangePercent, fromTextBox: true);
+        }
+    }
+
+    private void IncreasePlaybackTempoButton_Click(object sender, RoutedEventArgs e)
+    {
+        ApplyPlaybackTempoChange(ParsePlaybackTempoTextBoxValue() + 1);
+    }
+
+    private void DecreasePlaybackTempoButton_Click(object sender, RoutedEventArgs e)
+    {
+        ApplyPlaybackTempoChange(ParsePlaybackTempoTextBoxValue() - 1);
+    }
+
+    /// <summary>
+    /// Tempo changes need the NAudio chain, which the core's capabilities give karaoke zips and
+    /// MP3s. A request may still become such a file, so it keeps its tempo.
+    /// </summary>
+    private static bool SupportsTempoChange(PlaylistEntry entry)
+    {
+        return entry.SourceType == PlaylistSourceType.Request
+            || (entry.SourceType == PlaylistSourceType.LocalFile && SupportsTempoChange(entry.FilePath));
+    }
+
+    private static bool SupportsTempoChange(string filePath)
+    {
+        return Core.Media.CapabilityPolicy.ForFileExtension(Path.GetExtension(filePath)).SupportsTempoChange;
+    }
+
+    private static int NormalizeTempoChange(int tempoChangePercent)
+    {
+        return Math.Clamp(tempoChangePercent, -50, MaximumTempoChangePercent);
+    }
+
+    private void SetPlaybackTempoText(int value)
+    {
+        _suppressPlaybackTempoChange = true;
+        PlaybackTempoTextBox.Text = NormalizeTempoChange(value).ToString("+0;-0;0");
+        PlaybackTempoTextBox.SelectionStart = PlaybackTempoTextBox.Text.Length;
+        _suppressPlaybackTempoChange = false;
     }
 
     private void ApplyPlaybackKeyChange(int keyChange, bool fromTextBox = false)

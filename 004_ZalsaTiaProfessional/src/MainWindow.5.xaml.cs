@@ -1,8 +1,11 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Media;
 using System.Windows.Shapes;
 using Microsoft.Web.WebView2.Wpf;
+using ZalsaTia.Professional.Models;
 
 namespace ZalsaTia.Professional;
 
@@ -28,6 +31,8 @@ public partial class MainWindow : Window
     private readonly MenuItem DatabaseMenuItem = new();
     private readonly MenuItem BadTracksMenuItem = new();
     private readonly MenuItem FileRenamerMenuItem = new();
+    private readonly MenuItem LibraryMenuItem = new();
+    private readonly MenuItem YouTubeApiKeyMenuItem = new();
     private readonly MenuItem ViewHelpMenuItem = new();
     private readonly MenuItem LicenseDetailsMenuItem = new();
     internal MenuItem CheckForUpdatesMenuItem = new();
@@ -152,6 +157,411 @@ public partial class MainWindow : Window
     internal TextBlock BackgroundDurationTextBlock = new();
     internal DataGrid BackgroundMusicDataGrid = new();
 
+    /// <summary>
+    /// The main window has no XAML: this builds its layout from the fields above, in the plainest
+    /// form, and then wires every handler through ConnectMainWindowElements. The search popup, the
+    /// context menu and the grid columns are placed there, not here.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        Title = "ZalsaTia Professional";
+        Width = 1440;
+        Height = 900;
+        MinWidth = 1024;
+        MinHeight = 680;
+        Resources.Add(typeof(Button), new Style(typeof(Button))
+        {
+            Setters = { new Setter(MarginProperty, new Thickness(2)), new Setter(PaddingProperty, new Thickness(8, 2, 8, 2)) }
+        });
+        Resources.Add(typeof(CheckBox), new Style(typeof(CheckBox))
+        {
+            Setters = { new Setter(MarginProperty, new Thickness(6, 2, 6, 2)), new Setter(VerticalAlignmentProperty, VerticalAlignment.Center) }
+        });
+
+        BrowseMenuItem.Header = "_Browse...";
+        ExitMenuItem.Header = "E_xit";
+        WebRemoteMenuItem.Header = "_Web Remote...";
+        OnlineRequestsSetupMenuItem.Header = "_Online Requests...";
+        YouTubeSignInMenuItem.Header = "YouTube Sign _In...";
+        YouTubeSignOutMenuItem.Header = "YouTube Sign _Out";
+        YouTubeApiKeyMenuItem.Header = "YouTube _API Key...";
+        SoundOutputDeviceMenuItem.Header = "_Sound Output Device...";
+        BrowseBackgroundMenuItem.Header = "_Browse...";
+        DefaultBackgroundMenuItem.Header = "_Default";
+        SmoothPlaybackModeMenuItem.Header = "_Smooth";
+        SharpPlaybackModeMenuItem.Header = "S_harp";
+        DatabaseMenuItem.Header = "_Database...";
+        LibraryMenuItem.Header = "_Library...";
+        BadTracksMenuItem.Header = "Bad _Tracks...";
+        FileRenamerMenuItem.Header = "File _Renamer...";
+        ViewHelpMenuItem.Header = "_View Help";
+        LicenseDetailsMenuItem.Header = "_License Details...";
+        CheckForUpdatesMenuItem.Header = "Check for _Updates";
+        AboutMenuItem.Header = "_About";
+        var menu = new Menu();
+        menu.Items.Add(MenuGroup("_File", BrowseMenuItem, new Separator(), ExitMenuItem));
+        menu.Items.Add(MenuGroup(
+            "_Edit",
+            WebRemoteMenuItem,
+            OnlineRequestsSetupMenuItem,
+            YouTubeSignInMenuItem,
+            YouTubeSignOutMenuItem,
+            YouTubeApiKeyMenuItem,
+            new Separator(),
+            SoundOutputDeviceMenuItem,
+            MenuGroup("Playback _Background", BrowseBackgroundMenuItem, DefaultBackgroundMenuItem),
+            MenuGroup("Playback _Mode", SmoothPlaybackModeMenuItem, SharpPlaybackModeMenuItem),
+            new Separator(),
+            DatabaseMenuItem,
+            LibraryMenuItem,
+            BadTracksMenuItem,
+            FileRenamerMenuItem));
+        menu.Items.Add(MenuGroup("_Help", ViewHelpMenuItem, LicenseDetailsMenuItem, CheckForUpdatesMenuItem, new Separator(), AboutMenuItem));
+
+        // Search row: the watermark lies over the empty box, and the popup opens under it.
+        LibrarySearchTextBox.Padding = new Thickness(2, 4, 2, 4);
+        LibrarySearchWatermarkTextBlock.Text = "Search the library...";
+        LibrarySearchWatermarkTextBlock.Foreground = Brushes.Gray;
+        LibrarySearchWatermarkTextBlock.Margin = new Thickness(6, 0, 0, 0);
+        LibrarySearchWatermarkTextBlock.VerticalAlignment = VerticalAlignment.Center;
+        LibrarySearchWatermarkTextBlock.IsHitTestVisible = false;
+        LibrarySearchPopup.PlacementTarget = LibrarySearchTextBox;
+        LibrarySearchPopup.Placement = PlacementMode.Bottom;
+        LibrarySearchListBox.DisplayMemberPath = nameof(LibraryTrack.SearchDisplay);
+        LibrarySearchListBox.MaxHeight = 360;
+        LibrarySearchListBox.SetBinding(MinWidthProperty, new Binding(nameof(ActualWidth)) { Source = LibrarySearchTextBox });
+        OpenYouTubeWindowButton.Content = "YouTube...";
+        BrowseButton.Content = "Browse...";
+        var searchBox = new Grid();
+        searchBox.Children.Add(LibrarySearchTextBox);
+        searchBox.Children.Add(LibrarySearchWatermarkTextBlock);
+        searchBox.Children.Add(LibrarySearchPopup);
+        var searchRow = new DockPanel { Margin = new Thickness(0, 0, 0, 4) };
+        DockPanel.SetDock(BrowseButton, Dock.Right);
+        DockPanel.SetDock(OpenYouTubeWindowButton, Dock.Right);
+        searchRow.Children.Add(BrowseButton);
+        searchRow.Children.Add(OpenYouTubeWindowButton);
+        searchRow.Children.Add(searchBox);
+        SelectedFileTextBlock.IsReadOnly = true;
+        SelectedFileTextBlock.BorderThickness = new Thickness(0);
+        SelectedFileTextBlock.Background = Brushes.Transparent;
+        SelectedFileTextBlock.Text = "No file selected";
+
+        PlaylistQueueModeTextBlock.Margin = new Thickness(0, 0, 8, 0);
+        PlaylistQueueModeTextBlock.VerticalAlignment = VerticalAlignment.Center;
+        FairPlaylistRotationCheckBox.Content = "Fair rotation";
+        PlaylistCommentColumnCheckBox.Content = "Comment";
+        PlaylistDurationColumnCheckBox.Content = "Duration";
+        PlaylistKeyColumnCheckBox.Content = "Key";
+        PlaylistSourceColumnCheckBox.Content = "Source";
+        PlaylistTempoColumnCheckBox.Content = "Tempo";
+        PlaylistRemainingTimeTextBlock.Margin = new Thickness(12, 0, 12, 0);
+        PlaylistRemainingTimeTextBlock.VerticalAlignment = VerticalAlignment.Center;
+        OnlineRequestsButton.Content = "Online Requests";
+        var playlistHeader = AddChildren(new WrapPanel(),
+            PlaylistQueueModeTextBlock,
+            FairPlaylistRotationCheckBox,
+            Label("Columns:"),
+            PlaylistSourceColumnCheckBox,
+            PlaylistCommentColumnCheckBox,
+            PlaylistDurationColumnCheckBox,
+            PlaylistKeyColumnCheckBox,
+            PlaylistTempoColumnCheckBox,
+            PlaylistRemainingTimeTextBlock,
+            OnlineRequestsButton);
+
+        PlaylistDataGrid.AutoGenerateColumns = false;
+        PlaylistDataGrid.IsReadOnly = true;
+        PlaylistDataGrid.CanUserAddRows = false;
+        PlaylistDataGrid.CanUserSortColumns = false;
+        PlaylistDataGrid.CanUserReorderColumns = true;
+        PlaylistDataGrid.SelectionMode = DataGridSelectionMode.Extended;
+        PlaylistDataGrid.SelectionUnit = DataGridSelectionUnit.FullRow;
+        PlaylistDataGrid.HeadersVisibility = DataGridHeadersVisibility.Column;
+        PlaylistDataGrid.AllowDrop = true;
+        var rowStyle = new Style(typeof(DataGridRow));
+        // Sung entries are greyed, so the host sees at a glance who is still waiting.
+        rowStyle.Triggers.Add(new DataTrigger
+        {
+            Binding = new Binding(nameof(PlaylistEntry.HasBeenPlayed)),
+            Value = true,
+            Setters = { new Setter(ForegroundProperty, Brushes.Gray) }
+        });
+        AttachPlaylistRowEventSetters(rowStyle);
+        PlaylistDataGrid.RowStyle = rowStyle;
+        SetColumn(PlaylistIndexColumn, "#", nameof(PlaylistEntry.Index));
+        PlaylistFavoriteColumn.Header = "★";
+        var favoriteStar = new FrameworkElementFactory(typeof(TextBlock));
+        favoriteStar.SetValue(TextBlock.TextProperty, "★");
+        favoriteStar.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
+        favoriteStar.SetBinding(VisibilityProperty, new Binding(nameof(PlaylistEntry.IsFavorite)) { Converter = new BooleanToVisibilityConverter() });
+        PlaylistFavoriteColumn.CellTemplate = new DataTemplate { VisualTree = favoriteStar };
+        SetColumn(PlaylistSingerColumn, "Singer", nameof(PlaylistEntry.SingerName));
+        SetColumn(PlaylistSourceColumn, "Source", nameof(PlaylistEntry.SourceDisplay));
+        SetColumn(PlaylistTrackColumn, "Track", nameof(PlaylistEntry.TrackTitle));
+        PlaylistTrackColumn.Width = new DataGridLength(1, DataGridLengthUnitType.Star);
+        SetColumn(PlaylistCommentColumn, "Comment", nameof(PlaylistEntry.Comment));
+        SetColumn(PlaylistDurationColumn, "Duration", nameof(PlaylistEntry.DurationDisplay));
+        SetColumn(PlaylistKeyColumn, "Key", nameof(PlaylistEntry.KeyChange), "+0;-0;0");
+        SetColumn(PlaylistTempoColumn, "Tempo", nameof(PlaylistEntry.TempoChangePercent), "+0;-0;0");
+        // The drop indicators are thin lines over the grid, moved by the drag handlers.
+        PlaylistDropIndicator.Height = 2;
+        PlaylistDropIndicator.VerticalAlignment = VerticalAlignment.Top;
+        PlaylistColumnDropIndicator.Width = 2;
+        PlaylistColumnDropIndicator.HorizontalAlignment = HorizontalAlignment.Left;
+        foreach (var indicator in new[] { PlaylistDropIndicator, PlaylistColumnDropIndicator })
+        {
+            indicator.Background = Brushes.DodgerBlue;
+            indicator.IsHitTestVisible = false;
+            indicator.Visibility = Visibility.Collapsed;
+        }
+
+        var playlistHost = AddChildren(new Grid(), PlaylistDataGrid, PlaylistDropIndicator, PlaylistColumnDropIndicator);
+
+        MoveUpButton.Content = "Move Up";
+        MoveDownButton.Content = "Move Down";
+        RemoveEntryButton.Content = "Remove";
+        RemoveCompletedButton.Content = "Remove Completed";
+        AutoRemoveCompletedCheckBox.Content = "Remove completed automatically";
+        StoreSingerNamesCheckBox.Content = "Remember singers";
+        ClearStoredSingersButton.Content = "Clear Stored Singers";
+        ImportPlaylistButton.Content = "Import...";
+        ExportPlaylistButton.Content = "Export...";
+        ClearGridButton.Content = "Clear Playlist";
+        var playlistButtons = AddChildren(new WrapPanel(),
+            MoveUpButton,
+            MoveDownButton,
+            RemoveEntryButton,
+            RemoveCompletedButton,
+            AutoRemoveCompletedCheckBox,
+            StoreSingerNamesCheckBox,
+            ClearStoredSingersButton,
+            ImportPlaylistButton,
+            ExportPlaylistButton,
+            ClearGridButton);
+
+        var playlistColumn = Rows(new Grid { Margin = new Thickness(8) }, searchRow, SelectedFileTextBlock, playlistHeader, playlistHost, playlistButtons);
+        playlistColumn.RowDefinitions[3].Height = new GridLength(1, GridUnitType.Star);
+
+        SetSlider(MasterVolumeSlider, 100, 200);
+        var volumeRow = AddChildren(new StackPanel { Orientation = Orientation.Horizontal }, Label("Karaoke volume"), MasterVolumeSlider, MasterVolumeValueTextBlock, MonitorMuteButton);
+
+        // Preview layers, as on the playback display: background, CD+G, video, YouTube, the
+        // audio-only title and the next-singer overlay.
+        PreviewBackgroundImage.Stretch = Stretch.UniformToFill;
+        PreviewKaraokeImage.Width = 288;
+        PreviewKaraokeImage.Height = 192;
+        PreviewKaraokeViewbox.Child = PreviewKaraokeImage;
+        PreviewAudioTrackTextBlock.Foreground = Brushes.White;
+        PreviewAudioTrackTextBlock.FontSize = 20;
+        PreviewAudioTrackTextBlock.TextWrapping = TextWrapping.Wrap;
+        PreviewAudioTrackTextBlock.TextAlignment = TextAlignment.Center;
+        PreviewAudioTrackTextBlock.VerticalAlignment = VerticalAlignment.Center;
+        PreviewAudioOnlyView.Children.Add(PreviewAudioTrackTextBlock);
+        PreviewNextSingerNameTextBlock.Foreground = Brushes.White;
+        PreviewNextSingerNameTextBlock.FontSize = 20;
+        PreviewNextSingerNameTextBlock.FontWeight = FontWeights.Bold;
+        PreviewNextSingerTrackTextBlock.Foreground = Brushes.White;
+        PreviewNextSingerOverlayPanel.Background = new SolidColorBrush(Color.FromArgb(0xCC, 0, 0, 0));
+        PreviewNextSingerOverlayPanel.VerticalAlignment = VerticalAlignment.Bottom;
+        PreviewNextSingerOverlayPanel.Padding = new Thickness(8);
+        PreviewNextSingerOverlayPanel.Child = AddChildren(new StackPanel(), Label("Next singer"), PreviewNextSingerNameTextBlock, PreviewNextSingerTrackTextBlock);
+        foreach (var layer in new UIElement[] { PreviewKaraokeViewbox, PreviewVideoView, PreviewYouTubeView, PreviewAudioOnlyView, PreviewNextSingerOverlayPanel })
+        {
+            layer.Visibility = Visibility.Collapsed;
+        }
+
+        var preview = AddChildren(new Grid { Height = 250, Background = Brushes.Black },
+            PreviewBackgroundImage,
+            PreviewKaraokeViewbox,
+            PreviewVideoView,
+            PreviewYouTubeView,
+            PreviewAudioOnlyView,
+            PreviewNextSingerOverlayPanel);
+
+        PlaybackSlider.IsMoveToPointEnabled = true;
+        var playbackTime = TimeRow(CurrentTimeTextBlock, PlaybackSlider, DurationTextBlock);
+        PlayPauseButton.Content = "Play";
+        StopButton.Content = "Stop";
+        NextSingerOverlayCheckBox.Content = "Next singer overlay";
+        IncreasePlaybackKeyButton.Content = "+";
+        DecreasePlaybackKeyButton.Content = "−";
+        IncreasePlaybackTempoButton.Content = "+";
+        DecreasePlaybackTempoButton.Content = "−";
+        PlaybackKeyTextBox.Width = 40;
+        PlaybackTempoTextBox.Width = 40;
+        AutoQueueCheckBox.Content = "Auto-queue: start at";
+        AutoQueueSecondsTextBox.Width = 40;
+        PlaybackDisplayComboBox.Width = 240;
+        PlaybackDisplayComboBox.DisplayMemberPath = nameof(PlaybackDisplayOption.DisplayName);
+        DisplayActiveCheckBox.Content = "Display on";
+        FullscreenCheckBox.Content = "Fullscreen";
+        var transport = AddChildren(new StackPanel(),
+            playbackTime,
+            AddChildren(new WrapPanel(), PlayPauseButton, StopButton, NextSingerOverlayCheckBox),
+            AddChildren(new WrapPanel(),
+                Label("Key"), DecreasePlaybackKeyButton, PlaybackKeyTextBox, IncreasePlaybackKeyButton,
+                Label("Tempo %"), DecreasePlaybackTempoButton, PlaybackTempoTextBox, IncreasePlaybackTempoButton),
+            AddChildren(new WrapPanel(), AutoQueueCheckBox, AutoQueueSecondsTextBox, Label("seconds")),
+            AddChildren(new WrapPanel(), Label("Display"), PlaybackDisplayComboBox, DisplayActiveCheckBox, FullscreenCheckBox));
+
+        // Meters and waveforms: left meter and panel for the karaoke track, right for background
+        // music.
+        SetMeter(VuMeterLeftBar, VuMeterLeftCanvas, VuMeterLeftFillRectangle, VuMeterLeftRedRectangle);
+        SetMeter(VuMeterRightBar, VuMeterRightCanvas, VuMeterRightFillRectangle, VuMeterRightRedRectangle);
+        SetWaveform(WaveformLeftCanvas, WaveformLeftPath, WaveformKaraokePositionLine);
+        SetWaveform(WaveformRightCanvas, WaveformRightPath, WaveformBackgroundPositionLine);
+        var meters = AddChildren(new Grid { Margin = new Thickness(0, 4, 0, 4) }, VuMeterLeftBar, VuMeterRightBar, WaveformLeftCanvas, WaveformRightCanvas);
+        meters.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        meters.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        meters.ColumnDefinitions.Add(new ColumnDefinition());
+        meters.ColumnDefinitions.Add(new ColumnDefinition());
+        Grid.SetColumn(VuMeterRightBar, 1);
+        Grid.SetColumn(WaveformLeftCanvas, 2);
+        Grid.SetColumn(WaveformRightCanvas, 3);
+
+        SetSlider(BackgroundMusicVolumeSlider, 100, 160);
+        AddBackgroundTrackButton.Content = "Add...";
+        BackgroundPlayPauseButton.Content = "Play";
+        BackgroundStopButton.Content = "Stop";
+        RemoveBackgroundTrackButton.Content = "Remove";
+        BackgroundPlaylistAutoplayCheckBox.Content = "Play next automatically";
+        BackgroundMusicSlider.IsMoveToPointEnabled = true;
+        BackgroundMusicDataGrid.AutoGenerateColumns = false;
+        BackgroundMusicDataGrid.IsReadOnly = true;
+        BackgroundMusicDataGrid.CanUserAddRows = false;
+        BackgroundMusicDataGrid.SelectionMode = DataGridSelectionMode.Single;
+        BackgroundMusicDataGrid.HeadersVisibility = DataGridHeadersVisibility.Column;
+        BackgroundMusicDataGrid.AllowDrop = true;
+        BackgroundMusicDataGrid.Columns.Add(new DataGridTextColumn
+        {
+            Header = "Track",
+            Binding = new Binding(nameof(BackgroundMusicEntry.TrackTitle)),
+            Width = new DataGridLength(1, DataGridLengthUnitType.Star)
+        });
+        BackgroundMusicDataGrid.Columns.Add(new DataGridCheckBoxColumn { Header = "Playing", Binding = new Binding(nameof(BackgroundMusicEntry.IsCurrentlyPlaying)) });
+        var backgroundMusic = Rows(new Grid(),
+            AddChildren(new WrapPanel(), Label("Volume"), BackgroundMusicVolumeSlider, BackgroundMusicVolumeValueTextBlock),
+            AddChildren(new WrapPanel(), AddBackgroundTrackButton, BackgroundPlayPauseButton, BackgroundStopButton, RemoveBackgroundTrackButton, BackgroundPlaylistAutoplayCheckBox),
+            TimeRow(BackgroundCurrentTimeTextBlock, BackgroundMusicSlider, BackgroundDurationTextBlock),
+            BackgroundMusicDataGrid);
+        backgroundMusic.RowDefinitions[3].Height = new GridLength(1, GridUnitType.Star);
+
+        var playbackColumn = Rows(new Grid { Margin = new Thickness(8) },
+            volumeRow,
+            preview,
+            new GroupBox { Header = "Playback", Content = transport },
+            meters,
+            new GroupBox { Header = "Background Music", Content = backgroundMusic });
+        playbackColumn.RowDefinitions[4].Height = new GridLength(1, GridUnitType.Star);
+        Grid.SetColumn(playbackColumn, 1);
+
+        var columns = AddChildren(new Grid(), playlistColumn, playbackColumn);
+        columns.ColumnDefinitions.Add(new ColumnDefinition());
+        columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(480) });
+        var root = new DockPanel();
+        DockPanel.SetDock(menu, Dock.Top);
+        root.Children.Add(menu);
+        root.Children.Add(columns);
+        Content = root;
+
+        ConnectMainWindowElements();
+    }
+
+    private static MenuItem MenuGroup(string header, params Control[] items)
+    {
+        var group = new MenuItem { Header = header };
+        foreach (var item in items)
+        {
+            group.Items.Add(item);
+        }
+
+        return group;
+    }
+
+    private static TextBlock Label(string text) =>
+        new() { Text = text, Margin = new Thickness(4, 0, 4, 0), VerticalAlignment = VerticalAlignment.Center };
+
+    private static T AddChildren<T>(T panel, params UIElement[] children) where T : Panel
+    {
+        foreach (var child in children)
+        {
+            panel.Children.Add(child);
+        }
+
+        return panel;
+    }
+
+    /// <summary>Stacks the children in rows of their own height; callers stretch one row.</summary>
+    private static Grid Rows(Grid grid, params UIElement[] children)
+    {
+        for (var row = 0; row < children.Length; row++)
+        {
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            Grid.SetRow(children[row], row);
+            grid.Children.Add(children[row]);
+        }
+
+        return grid;
+    }
+
+    /// <summary>A slider between its position and length labels.</summary>
+    private static DockPanel TimeRow(TextBlock currentTime, Slider slider, TextBlock duration)
+    {
+        currentTime.Text = "0:00";
+        duration.Text = "0:00";
+        currentTime.Width = 48;
+        duration.Width = 48;
+        currentTime.VerticalAlignment = VerticalAlignment.Center;
+        duration.VerticalAlignment = VerticalAlignment.Center;
+        duration.TextAlignment = TextAlignment.Right;
+        DockPanel.SetDock(currentTime, Dock.Left);
+        DockPanel.SetDock(duration, Dock.Right);
+        return AddChildren(new DockPanel(), currentTime, duration, slider);
+    }
+
+    private static void SetColumn(DataGridTextColumn column, string header, string path, string? format = null)
+    {
+        column.Header = header;
+        column.Binding = new Binding(path) { StringFormat = format };
+    }
+
+    private static void SetSlider(Slider slider, double maximum, double width)
+    {
+        slider.Minimum = 0;
+        slider.Maximum = maximum;
+        slider.Width = width;
+        slider.IsMoveToPointEnabled = true;
+        slider.VerticalAlignment = VerticalAlignment.Center;
+    }
+
+    /// <summary>A meter is a framed canvas with a green level and a red peak part.</summary>
+    private static void SetMeter(Border bar, Canvas canvas, Rectangle fill, Rectangle red)
+    {
+        bar.Width = 14;
+        bar.Height = 60;
+        bar.Margin = new Thickness(0, 0, 4, 0);
+        bar.BorderBrush = Brushes.Gray;
+        bar.BorderThickness = new Thickness(1);
+        fill.Fill = Brushes.LimeGreen;
+        red.Fill = Brushes.Red;
+        canvas.ClipToBounds = true;
+        AddChildren(canvas, fill, red);
+        bar.Child = canvas;
+    }
+
+    private static void SetWaveform(Canvas canvas, Path path, Line positionLine)
+    {
+        canvas.Height = 60;
+        canvas.Margin = new Thickness(2, 0, 2, 0);
+        canvas.Background = new SolidColorBrush(Color.FromRgb(0x1E, 0x26, 0x30));
+        canvas.ClipToBounds = true;
+        path.Fill = Brushes.SteelBlue;
+        positionLine.Stroke = Brushes.OrangeRed;
+        positionLine.StrokeThickness = 2;
+        AddChildren(canvas, path, positionLine);
+    }
+
     /// <summary>Assembles the playlist grid's context menu, columns and search popup, and attaches every control's event handlers.</summary>
     private void ConnectMainWindowElements()
     {
@@ -173,6 +583,8 @@ public partial class MainWindow : Window
         DatabaseMenuItem.Click += DatabaseMenuItem_Click;
         BadTracksMenuItem.Click += BadTracksMenuItem_Click;
         FileRenamerMenuItem.Click += FileRenamerMenuItem_Click;
+        LibraryMenuItem.Click += LibraryMenuItem_Click;
+        YouTubeApiKeyMenuItem.Click += YouTubeApiKeyMenuItem_Click;
         ViewHelpMenuItem.Click += ViewHelpMenuItem_Click;
         LicenseDetailsMenuItem.Click += LicenseDetailsMenuItem_Click;
         CheckForUpdatesMenuItem.Click += CheckForUpdatesMenuItem_Click;

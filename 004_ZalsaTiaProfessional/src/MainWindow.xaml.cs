@@ -9,6 +9,9 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Data.Sqlite;
+using ZalsaTia.Professional.Composition;
+using ZalsaTia.Professional.Core.Display;
 
 namespace ZalsaTia.Professional;
 
@@ -35,6 +38,15 @@ public partial class MainWindow : Window
     private readonly HashSet<string> _storedSingerNames = new(StringComparer.CurrentCultureIgnoreCase);
     private AppSettings _settings = new();
     private string _requestResolutionSingerName = string.Empty;
+    private PlaylistEntry? _requestResolutionEntry;
+    private int _requestResolutionKeyChange;
+    private int _requestResolutionTempoChangePercent;
+    private readonly IDisplayCatalog _displayCatalog = AppComposition.CreateDefault().DisplayCatalog;
+    private readonly string? _startupMediaPath;
+    private readonly bool _deferStartupChecks;
+    private bool _startupCheckCompleted;
+    private readonly DispatcherTimer _librarySearchDebounceTimer;
+    private string _pendingLibrarySearchText = string.Empty;
     private WaveformData _karaokeWaveform = WaveformData.Empty;
     private WaveformData _backgroundWaveform = WaveformData.Empty;
     private bool _isInitializing = true;
@@ -739,6 +751,328 @@ public partial class MainWindow : Window
         else if (_mediaWindow?.IsLoaded == true)
         {
             ClosePlayerButton_Click(sender, e);
+        }
+    }
+
+    /// <summary>
+    /// The window keeps its design size where the screen's work area allows and is centred in it.
+    /// </summary>
+    private void ApplyStartupWindowSize()
+    {
+        var workArea = SystemParameters.WorkArea;
+        Width = Math.Min(Width, workArea.Width);
+        Height = Math.Min(Height, workArea.Height);
+        Left = workArea.Left + (workArea.Width - Width) / 2;
+        Top = workArea.Top + (workArea.Height - Height) / 2;
+    }
+
+    /// <summary>
+    /// With no database, or one without tracks, the host is offered the database setup. A database
+    /// that cannot be read counts as empty, which is what the setup can mend.
+    /// </summary>
+    private async Task CheckLibraryStartupStateAsync()
+    {
+        var isLibraryConfigured = _settings.GetSelectedDatabaseProfile() is not null;
+        var trackCount = 0;
+        if (isLibraryConfigured)
+        {
+            try
+            {
+                trackCount = await Task.Run(_libraryIndexService.GetTrackCount);
+            }
+            catch (SqliteException)
+            {
+            }
+        }
+
+        if (trackCount == 0 && new StartupLibraryWindow(isLibraryConfigured) { Owner = this }.ShowDialog() == true)
+        {
+            OpenDatabaseWindow();
+        }
+    }
+
+    /// <summary>
+    /// The database window works on this window's settings and index service; an open search is
+    /// run again when it changed the library.
+    /// </summary>
+    private void OpenDatabaseWindow()
+    {
+        var dialog = new DatabaseWindow(_settings, _settingsService, _libraryIndexService) { Owner = this };
+        dialog.ShowDialog();
+        if (dialog.DatabaseChanged && !string.IsNullOrWhiteSpace(LibrarySearchTextBox.Text))
+        {
+            QueueLibrarySearch(LibrarySearchTextBox.Text);
+        }
+    }
+
+    /// <summary>
+    /// Everything that runs on its own stops with the window, and the playback display closes.
+    /// </summary>
+    private void OnClosed(object? sender, EventArgs e)
+    {
+        _positionTimer.Stop();
+        _vuMeterTimer.Stop();
+        _librarySearchDebounceTimer.Stop();
+        _onlineRequestPollingTimer.Stop();
+        StopOnlineRequestNotifications();
+        _previewVideoPlayer.Dispose();
+        _previewYouTubePlayer.Dispose();
+        _mediaWindow?.Close();
+    }
+
+    private void ExitMenuItem_Click(object? sender, RoutedEventArgs e)
+    {
+        Close();
+    }
+
+    private void ViewHelpMenuItem_Click(object? sender, RoutedEventArgs e)
+    {
+        new HelpWindow { Owner = this }.Show();
+    }
+
+    /// <summary>
+    /// Opened from the menu, the licence window shows the licence and can activate a key or start
+    /// the trial; the gate itself runs at start.
+    /// </summary>
+    private void LicenseDetailsMenuItem_Click(object? sender, RoutedEventArgs e)
+    {
+        new LicenseWindow(_settings, _settingsService, new LicenseService().HasSavedLicense()) { Owner = this }.ShowDialog();
+    }
+
+    private void AboutMenuItem_Click(object? sender, RoutedEventArgs e)
+    {
+        MessageBox.Show(
+            this,
+            $"ZalsaTia Professional\nVersion {typeof(MainWindow).Assembly.GetName().Version}\n\n{new LicenseService().GetLicenseDisplayText(_settings)}",
+            "About ZalsaTia Professional",
+            MessageBoxButton.OK,
+            MessageBoxImage.Information);
+    }
+
+    private async void CheckForUpdatesMenuItem_Click(object? sender, RoutedEventArgs e)
+    {
+        await CheckForUpdatesAsync(silentWhenCurrent: false);
+    }
+
+    /// <summary>
+    /// A newer version is always shown. "Up to date" and "could not check" are shown only when
+    /// silentWhenCurrent is false, as from the menu. The time is stored once the server answered,
+    /// so an unreachable server is asked again at the next start.
+    /// </summary>
+    private async Task CheckForUpdatesAsync(bool silentWhenCurrent)
+    {
+        CheckForUpdatesMenuItem.IsEnabled = false;
+        try
+        {
+            var result = await _updateService.CheckForUpdatesAsync();
+            if (result.Status != UpdateCheckStatus.Unavailable)
+            {
+                _settings.LastUpdateCheckUtc = DateTimeOffset.UtcNow;
+                _settingsService.Save(_settings);
+            }
+
+            if (result.Status == UpdateCheckStatus.UpdateAvailable)
+            {
+                new UpdateAvailableWindow(result) { Owner = this }.ShowDialog();
+            }
+            else if (!silentWhenCurrent)
+            {
+                MessageBox.Show(
+                    this,
+                    result.Status == UpdateCheckStatus.UpToDate
+                        ? $"ZalsaTia Professional {result.CurrentVersion} is up to date."
+                        : "The update server could not be reached. Try again later.",
+                    "Check for Updates",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Information);
+            }
+        }
+        finally
+        {
+            CheckForUpdatesMenuItem.IsEnabled = true;
+        }
+    }
+
+    private void FileRenamerMenuItem_Click(object? sender, RoutedEventArgs e)
+    {
+        new FileRenamerWindow { Owner = this }.ShowDialog();
+    }
+
+    private void LibraryMenuItem_Click(object? sender, RoutedEventArgs e)
+    {
+        // AddPlaylistEntry has a fifth, optional parameter, so the window's four-argument callback
+        // is a lambda.
+        new LibraryWindow(
+            _settings,
+            _libraryIndexService,
+            (filePath, singerName, keyChange, tempoChangePercent) => AddPlaylistEntry(filePath, singerName, keyChange, tempoChangePercent),
+            GetKnownSingers)
+        {
+            Owner = this
+        }.ShowDialog();
+    }
+
+    private void YouTubeApiKeyMenuItem_Click(object? sender, RoutedEventArgs e)
+    {
+        var dialog = new YouTubeApiKeyWindow(_settings.YouTubeApiKey) { Owner = this };
+        if (dialog.ShowDialog() != true)
+        {
+            return;
+        }
+
+        _settings.YouTubeApiKey = dialog.ApiKey;
+        _settingsService.Save(_settings);
+    }
+
+    /// <summary>
+    /// A request being resolved is settled by the add; when the window closes without one, the
+    /// resolution is dropped so a later add does not replace the request.
+    /// </summary>
+    private void OpenYouTubeSearchWindow(string search, string singer = "")
+    {
+        new YouTubeSearchWindow(AddYouTubePlaylistEntry, GetKnownSingers, search, singer) { Owner = this }.ShowDialog();
+        ClearRequestResolution();
+    }
+
+    /// <summary>True when the host finished signing in.</summary>
+    private Task<bool> PromptYouTubeSignInAsync()
+    {
+        var dialog = new YouTubeSignInWindow { Owner = this };
+        return Task.FromResult(dialog.ShowDialog() == true && dialog.IsSignedIn);
+    }
+
+    private async Task SignOutYouTubeAsync()
+    {
+        try
+        {
+            await _youTubeSessionService.ClearSessionAsync();
+            MessageBox.Show(this, "Signed out of YouTube.", "YouTube", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        catch (Exception exception)
+        {
+            MessageBox.Show(this, exception.Message, "YouTube Sign Out Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+
+    /// <summary>
+    /// The search runs once typing pauses for the debounce interval.
+    /// </summary>
+    private void QueueLibrarySearch(string searchText)
+    {
+        _pendingLibrarySearchText = searchText;
+        _librarySearchDebounceTimer.Stop();
+        _librarySearchDebounceTimer.Start();
+    }
+
+    private async void LibrarySearchDebounceTimer_Tick(object? sender, EventArgs e)
+    {
+        _librarySearchDebounceTimer.Stop();
+        await RefreshLibrarySearchResultsAsync(_pendingLibrarySearchText);
+    }
+
+    /// <summary>
+    /// Searches off the UI thread. Results of a query the host has since typed past are dropped,
+    /// and the popup opens only while the search box or its list has the focus.
+    /// </summary>
+    private async Task RefreshLibrarySearchResultsAsync(string searchText)
+    {
+        var query = searchText.Trim();
+        IReadOnlyList<LibraryTrack> results = [];
+        if (query.Length > 0)
+        {
+            try
+            {
+                results = await Task.Run(() => _libraryIndexService.Search(query));
+            }
+            catch (SqliteException)
+            {
+            }
+        }
+
+        if (!string.Equals(query, LibrarySearchTextBox.Text.Trim(), StringComparison.Ordinal))
+        {
+            return;
+        }
+
+        _librarySearchResults.Clear();
+        foreach (var track in results)
+        {
+            _librarySearchResults.Add(track);
+        }
+
+        LibrarySearchPopup.IsOpen = _librarySearchResults.Count > 0 &&
+                                    (LibrarySearchTextBox.IsKeyboardFocusWithin || LibrarySearchListBox.IsKeyboardFocusWithin);
+    }
+
+    private void CommitLibrarySearchSelection(LibraryTrack track)
+    {
+        CloseLibrarySearchPopup();
+        if (PromptAndAddPlaylistEntry(track.FilePath))
+        {
+            LibrarySearchTextBox.Clear();
+        }
+    }
+
+    private void CloseLibrarySearchPopup()
+    {
+        LibrarySearchPopup.IsOpen = false;
+    }
+
+    private void UpdateLibrarySearchWatermarkVisibility()
+    {
+        LibrarySearchWatermarkTextBlock.Visibility =
+            LibrarySearchTextBox.Text.Length == 0 && !LibrarySearchTextBox.IsKeyboardFocusWithin
+                ? Visibility.Visible
+                : Visibility.Collapsed;
+    }
+
+    /// <summary>
+    /// Asks for the singer of a file and queues it. While a request is being resolved the dialog
+    /// starts with the request's singer, key and tempo. Returns false when the host cancelled.
+    /// </summary>
+    private bool PromptAndAddPlaylistEntry(string path)
+    {
+        var dialog = new SingerNameWindow(
+            GetKnownSingers(),
+            "Add Singer",
+            $"Add singer for {Path.GetFileNameWithoutExtension(path)}",
+            _requestResolutionSingerName,
+            _requestResolutionKeyChange,
+            _requestResolutionTempoChangePercent,
+            showTempoChangeField: SupportsTempoChange(path))
+        {
+            Owner = this
+        };
+        if (dialog.ShowDialog() != true)
+        {
+            return false;
+        }
+
+        AddPlaylistEntry(path, dialog.SingerName, dialog.KeyChange, dialog.TempoChangePercent);
+        return true;
+    }
+
+    /// <summary>
+    /// Screens may have been plugged in or out since the list was made, so it is read again.
+    /// </summary>
+    private void PlaybackDisplayComboBox_DropDownOpened(object? sender, EventArgs e)
+    {
+        LoadPlaybackDisplays();
+        SelectPlaybackDisplay(_settings.PlaybackDisplayDeviceName ?? string.Empty);
+    }
+
+    private void PlaybackDisplayComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_isInitializing || PlaybackDisplayComboBox.SelectedItem is not PlaybackDisplayOption display)
+        {
+            return;
+        }
+
+        _settings.PlaybackDisplayDeviceName = display.DeviceName;
+        _settingsService.Save(_settings);
+        if (_mediaWindow?.IsLoaded == true)
+        {
+            _mediaWindow.OpenOnPlaybackDisplay(FullscreenCheckBox.IsChecked == true, display.DeviceName, switchToFullscreen: false);
         }
     }
 }
