@@ -71,6 +71,7 @@ public partial class MainWindow : Window
         SetAutoQueueSecondsText(Math.Clamp(_settings.KaraokeAutoQueueSeconds, 0, MaximumAutoQueueSeconds));
         UpdateAutoQueueSecondsState();
         BackgroundPlaylistAutoplayCheckBox.IsChecked = _settings.BackgroundPlaylistAutoplayEnabled;
+        LoadBackgroundMusicEntries();
     }
 
     private void BadTracksMenuItem_Click(object? sender, RoutedEventArgs e)

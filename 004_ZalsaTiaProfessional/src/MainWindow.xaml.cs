@@ -815,6 +815,7 @@ public partial class MainWindow : Window
         _librarySearchDebounceTimer.Stop();
         _onlineRequestPollingTimer.Stop();
         StopOnlineRequestNotifications();
+        StopBackgroundMusic();
         _previewVideoPlayer.Dispose();
         _previewYouTubePlayer.Dispose();
         _mediaWindow?.Close();
