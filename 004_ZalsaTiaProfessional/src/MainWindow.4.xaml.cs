@@ -683,6 +683,7 @@ public partial class MainWindow : Window
         MasterVolumeValueTextBlock.Text = $"{_settings.MasterVolumePercent}%";
         ApplyMasterVolume();
         _settingsService.Save(_settings);
+        PublishRemoteState(false);
     }
 
     private void MonitorMuteButton_Click(object sender, RoutedEventArgs e)

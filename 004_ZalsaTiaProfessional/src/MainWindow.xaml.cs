@@ -9,6 +9,8 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Data.Sqlite;
 using ZalsaTia.Professional.Composition;
 using ZalsaTia.Professional.Core.Display;
@@ -22,6 +24,9 @@ public partial class MainWindow : Window
     private readonly Dictionary<PlaylistEntry, string> _remoteEntryIds = new();
     private readonly Dictionary<string, LibraryTrack> _remoteLibraryTracks = new(StringComparer.Ordinal);
     private readonly HashSet<string> _remoteAddedSingers = new(StringComparer.CurrentCultureIgnoreCase);
+    private bool _webRemoteEnabled;
+    private WebRemoteService.RemoteAccessDetails? _webRemoteDetails;
+    private bool _remoteStatePublishPending;
     private readonly LibraryIndexService _libraryIndexService = new();
     private readonly PlaylistService _playlistService = new();
     private readonly SettingsService _settingsService = new();
@@ -300,6 +305,139 @@ public partial class MainWindow : Window
 
         PublishRemoteState();
         return true;
+    }
+
+    /// <summary>
+    /// Opens the remote's access window; details of a session still running are shown in it.
+    /// </summary>
+    private void WebRemoteMenuItem_Click(object? sender, RoutedEventArgs e)
+    {
+        var details = _webRemoteDetails?.ExpiresUtc > DateTimeOffset.UtcNow ? _webRemoteDetails : null;
+        new WebRemoteAccessWindow(details, EnableWebRemoteAsync, DisableWebRemoteAsync) { Owner = this }.ShowDialog();
+    }
+
+    private async Task<WebRemoteService.RemoteAccessDetails> EnableWebRemoteAsync(int hours)
+    {
+        _webRemoteDetails = await _webRemoteService.EnableAsync(TimeSpan.FromHours(hours), RunRemoteCommandAsync, SearchLibraryForRemoteAsync);
+        _webRemoteEnabled = true;
+        PublishRemoteState();
+        return _webRemoteDetails;
+    }
+
+    private async Task DisableWebRemoteAsync()
+    {
+        _webRemoteEnabled = false;
+        _webRemoteDetails = null;
+        await _webRemoteService.DisableAsync();
+        _remoteEntryIds.Clear();
+        _remoteLibraryTracks.Clear();
+        _remoteAddedSingers.Clear();
+    }
+
+    /// <summary>
+    /// Commands arrive on server threads. They run one at a time, in order, on the UI thread,
+    /// because they move the queue and the players.
+    /// </summary>
+    private async Task<bool> RunRemoteCommandAsync(WebRemoteService.RemoteCommand command)
+    {
+        await _remoteCommandGate.WaitAsync();
+        try
+        {
+            return await Dispatcher.InvokeAsync(() => ExecuteRemoteCommandOnUiAsync(command)).Task.Unwrap();
+        }
+        finally
+        {
+            _remoteCommandGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Searches off the UI thread; each track gets an id made from its path, so a track keeps its
+    /// id across searches, and "add-song" finds it again by that id.
+    /// </summary>
+    private async Task<IReadOnlyList<WebRemoteService.RemoteTrack>> SearchLibraryForRemoteAsync(string searchText)
+    {
+        var tracks = await Task.Run(() => _libraryIndexService.Search(searchText));
+        return await Dispatcher.InvokeAsync(() => tracks
+            .Select(track =>
+            {
+                var trackId = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(track.FilePath.ToUpperInvariant())))[..16];
+                _remoteLibraryTracks[trackId] = track;
+                return new WebRemoteService.RemoteTrack(trackId, track.Artist, track.Title);
+            })
+            .ToList());
+    }
+
+    /// <summary>
+    /// Sends the queue, the playing entry, the volume and the known singers to the remote. A
+    /// playlist save passes false: saves can come many at once (durations filled in the
+    /// background), so they are gathered into one publish when the UI is idle.
+    /// </summary>
+    private void PublishRemoteState(bool immediate = true)
+    {
+        if (!_webRemoteEnabled)
+        {
+            return;
+        }
+
+        if (!immediate)
+        {
+            if (!_remoteStatePublishPending)
+            {
+                _remoteStatePublishPending = true;
+                Dispatcher.BeginInvoke(() =>
+                {
+                    _remoteStatePublishPending = false;
+                    PublishRemoteState();
+                }, DispatcherPriority.Background);
+            }
+
+            return;
+        }
+
+        // Entries that left the queue lose their ids; every other entry keeps the id it was given.
+        foreach (var removedEntry in _remoteEntryIds.Keys.Where(entry => !_playlistEntries.Contains(entry)).ToList())
+        {
+            _remoteEntryIds.Remove(removedEntry);
+        }
+
+        string GetRemoteEntryId(PlaylistEntry entry)
+        {
+            if (!_remoteEntryIds.TryGetValue(entry, out var entryId))
+            {
+                entryId = Guid.NewGuid().ToString("N");
+                _remoteEntryIds[entry] = entryId;
+            }
+
+            return entryId;
+        }
+
+        var queue = _playlistEntries
+            .Select(entry => new WebRemoteService.RemoteQueueEntry(
+                GetRemoteEntryId(entry),
+                entry.SingerName,
+                entry.TrackTitle,
+                entry.HasBeenPlayed,
+                entry.SourceType == PlaylistSourceType.Request))
+            .ToList();
+        var playingEntryId = _loadedPlaylistEntry is { } loadedEntry && _playlistEntries.Contains(loadedEntry)
+            ? GetRemoteEntryId(loadedEntry)
+            : null;
+        var singers = GetKnownSingers()
+            .Concat(_remoteAddedSingers)
+            .Distinct(StringComparer.CurrentCultureIgnoreCase)
+            .OrderBy(name => name, StringComparer.CurrentCultureIgnoreCase)
+            .ToList();
+        _webRemoteService.PublishState(new WebRemoteService.RemoteState(queue, playingEntryId, _isPlaybackActive, _settings.MasterVolumePercent, singers));
+    }
+
+    /// <summary>An unknown id, or one of an entry no longer queued, finds nothing.</summary>
+    private PlaylistEntry? FindRemoteEntry(string? entryId)
+    {
+        return _remoteEntryIds
+            .Where(pair => pair.Value == entryId && _playlistEntries.Contains(pair.Key))
+            .Select(pair => pair.Key)
+            .FirstOrDefault();
     }
 
     public MainWindow()
@@ -816,6 +954,7 @@ public partial class MainWindow : Window
         _onlineRequestPollingTimer.Stop();
         StopOnlineRequestNotifications();
         StopBackgroundMusic();
+        _ = _webRemoteService.DisableAsync();
         _previewVideoPlayer.Dispose();
         _previewYouTubePlayer.Dispose();
         _mediaWindow?.Close();
