@@ -72,6 +72,8 @@ public partial class MainWindow : Window
         UpdateAutoQueueSecondsState();
         BackgroundPlaylistAutoplayCheckBox.IsChecked = _settings.BackgroundPlaylistAutoplayEnabled;
         LoadBackgroundMusicEntries();
+        UpdateOnlineRequestPollingState();
+        UpdateOnlineRequestsButton();
     }
 
     private void BadTracksMenuItem_Click(object? sender, RoutedEventArgs e)

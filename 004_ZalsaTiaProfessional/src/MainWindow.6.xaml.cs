@@ -1041,6 +1041,141 @@ namespace ZalsaTia.Professional
             RemoveBackgroundTrackButton.IsEnabled = BackgroundMusicDataGrid.SelectedItem is BackgroundMusicEntry;
         }
 
+        private readonly DispatcherTimer _onlineRequestPollingTimer;
+        private CancellationTokenSource? _onlineRequestNotificationCancellation;
+        private bool _isPollingOnlineRequests;
+
+        private bool AreOnlineRequestsEnabled()
+        {
+            return _settings.OnlineRequests.HasActiveSession;
+        }
+
+        private void OnlineRequestsButton_Click(object sender, RoutedEventArgs e)
+        {
+            HandleOnlineRequestsButtonClickAsync();
+        }
+
+        private async void OnlineRequestPollingTimer_Tick(object? sender, EventArgs e)
+        {
+            await PollOnlineRequestsAsync();
+        }
+
+        /// <summary>
+        /// Brings new requests into the queue. Requests already imported are skipped, the sync time
+        /// moves to the newest request seen, and a pop-up lists the new ones when wanted. A session
+        /// that has run out is cleared instead. The service being out of reach is not an error:
+        /// the next tick tries again.
+        /// </summary>
+        private async Task PollOnlineRequestsAsync()
+        {
+            if (_isPollingOnlineRequests || !AreOnlineRequestsEnabled())
+            {
+                return;
+            }
+
+            if (_onlineRequestSessionCleanupService.ClearIfExpired(_settings))
+            {
+                _settingsService.Save(_settings);
+                UpdateOnlineRequestPollingState();
+                UpdateOnlineRequestsButton();
+                ApplyConfiguredPlaybackBackground();
+                return;
+            }
+
+            _isPollingOnlineRequests = true;
+            try
+            {
+                var onlineRequests = _settings.OnlineRequests;
+                var requests = await _onlineRequestService.ListRequestsAsync(onlineRequests);
+                var newRequests = requests
+                    .Where(request => !onlineRequests.ImportedRequestIds.Contains(request.RequestId, StringComparer.Ordinal))
+                    .OrderBy(request => request.SubmittedUtc)
+                    .ToList();
+                foreach (var request in newRequests)
+                {
+                    AddOnlineRequestPlaylistEntry(request);
+                    onlineRequests.ImportedRequestIds.Add(request.RequestId);
+                }
+
+                if (requests.Count > 0)
+                {
+                    onlineRequests.LastSyncUtc = requests.Max(request => request.SubmittedUtc);
+                    _settingsService.Save(_settings);
+                }
+
+                if (newRequests.Count > 0 && onlineRequests.ShowRequestPopups)
+                {
+                    new OnlineRequestPopupWindow(newRequests) { Owner = this }.Show();
+                }
+            }
+            catch (Exception exception) when (exception is HttpRequestException or InvalidOperationException or TaskCanceledException or System.Text.Json.JsonException)
+            {
+            }
+            finally
+            {
+                _isPollingOnlineRequests = false;
+            }
+        }
+
+        /// <summary>
+        /// The live channel polls as soon as the service announces a request. When it cannot
+        /// connect or drops, the 30-second polling still brings requests in.
+        /// </summary>
+        private async Task ListenForOnlineRequestNotificationsAsync(CancellationToken cancellationToken)
+        {
+            try
+            {
+                await _onlineRequestService.ListenForNotificationsAsync(
+                    _settings.OnlineRequests,
+                    () => Dispatcher.InvokeAsync(PollOnlineRequestsAsync).Task.Unwrap(),
+                    connected => Dispatcher.InvokeAsync(() => OnlineRequestsButton.ToolTip = connected
+                        ? "New requests arrive at once."
+                        : "New requests are checked every 30 seconds.").Task,
+                    cancellationToken);
+            }
+            catch (Exception exception) when (exception is System.Net.WebSockets.WebSocketException or OperationCanceledException or System.Text.Json.JsonException or UriFormatException)
+            {
+            }
+        }
+
+        private void StopOnlineRequestNotifications()
+        {
+            _onlineRequestNotificationCancellation?.Cancel();
+            _onlineRequestNotificationCancellation?.Dispose();
+            _onlineRequestNotificationCancellation = null;
+        }
+
+        /// <summary>
+        /// Polling and the live channel run exactly while a session is active; starting them polls
+        /// at once.
+        /// </summary>
+        private void UpdateOnlineRequestPollingState()
+        {
+            if (!AreOnlineRequestsEnabled())
+            {
+                _onlineRequestPollingTimer.Stop();
+                StopOnlineRequestNotifications();
+                return;
+            }
+
+            if (_onlineRequestPollingTimer.IsEnabled)
+            {
+                return;
+            }
+
+            _onlineRequestPollingTimer.Start();
+            _onlineRequestNotificationCancellation = new CancellationTokenSource();
+            _ = ListenForOnlineRequestNotificationsAsync(_onlineRequestNotificationCancellation.Token);
+            _ = PollOnlineRequestsAsync();
+        }
+
+        private void UpdateOnlineRequestsButton()
+        {
+            OnlineRequestsButton.Content = AreOnlineRequestsEnabled()
+                ? $"Online Requests: On ({_settings.OnlineRequests.SessionCode})"
+                : "Online Requests: Off";
+        }
+
         private sealed record PlaylistQueueSourceItem(PlaylistEntry Entry, int Position);
         private sealed record PlaylistQueueRoundItem(PlaylistEntry Entry, int Round, int SingerOrder, int OriginalPosition);
 

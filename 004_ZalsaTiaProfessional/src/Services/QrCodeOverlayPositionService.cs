@@ -5,7 +5,7 @@ public static class QrCodeOverlayPositionService
     /// <summary>
     /// The positions the poster understands, spelled as it matches them.
     /// </summary>
-    private static readonly string[] Positions =
+    public static IReadOnlyList<string> Positions { get; } =
         ["Top Left", "Top Center", "Top Right", "Center screen", "Bottom Left", "Bottom Center", "Bottom Right"];
 
     /// <summary>
