@@ -10,7 +10,7 @@ namespace ZalsaTia.Professional.Tests;
 
 public sealed class InfrastructureTests : IDisposable
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("zalsatia-tests-").FullName;
+    private readonly string _folder = TestAppData.CreateFolder();
 
     public void Dispose()
     {
@@ -18,13 +18,7 @@ public sealed class InfrastructureTests : IDisposable
         Directory.Delete(_folder, recursive: true);
     }
 
-    private string CreateFile(string relativePath)
-    {
-        var path = Path.Combine(_folder, relativePath);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, "x");
-        return path;
-    }
+    private string CreateFile(string relativePath) => TestAppData.CreateFile(_folder, relativePath);
 
     [Fact]
     public async Task CatalogScansSearchesAndListsFavouritesFirst()
