@@ -118,7 +118,11 @@ namespace ZalsaTia.Professional
                 MarkPlaylistEntryPlayed(previousEntry);
             }
 
+            // The display is shown before loading, because a YouTube player starts its browser
+            // only in a window that is on screen.
             var mediaWindow = EnsureMediaWindow();
+            mediaWindow.OpenOnPlaybackDisplay(FullscreenCheckBox.IsChecked == true, GetSelectedPlaybackDisplayDeviceName(), switchToFullscreen: true);
+            ActivateControlWindow();
             StopPreviewPlayback();
             _loadedPlaylistEntry = entry;
             _isPlaybackActive = false;
@@ -137,13 +141,11 @@ namespace ZalsaTia.Professional
             {
                 // Decoders and output devices fail in many ways; each is shown to the host.
                 _loadedPlaylistEntry = null;
-                UpdateTransportState(mediaWindow.IsLoaded, false);
+                UpdateTransportState(true, false);
                 ShowPlaybackError(exception);
                 return;
             }
 
-            mediaWindow.OpenOnPlaybackDisplay(FullscreenCheckBox.IsChecked == true, GetSelectedPlaybackDisplayDeviceName(), switchToFullscreen: true);
-            ActivateControlWindow();
             await ShowPreviewAsync(media, autoplay);
             if (autoplay)
             {
@@ -268,12 +270,7 @@ namespace ZalsaTia.Professional
         private void MediaWindow_PlaybackCompleted(object? sender, EventArgs e)
         {
             var completedEntry = _loadedPlaylistEntry;
-            _loadedPlaylistEntry = null;
-            _isPlaybackActive = false;
-            _hasPlaybackStartedForLoadedEntry = false;
-            StopPreviewPlayback();
-            _karaokeWaveform = WaveformData.Empty;
-            DrawWaveform(WaveformLeftCanvas, WaveformLeftPath, _karaokeWaveform);
+            ClearLoadedEntry();
             if (completedEntry is not null && _playlistEntries.Contains(completedEntry))
             {
                 MarkPlaylistEntryPlayed(completedEntry);
@@ -299,15 +296,21 @@ namespace ZalsaTia.Professional
             }
 
             _mediaWindow = null;
+            ClearLoadedEntry();
+            ResumeBackgroundMusicAfterKaraoke();
+            UpdateTransportState(false, false);
+            PublishRemoteState();
+        }
+
+        /// <summary>Forgets the loaded entry and empties the preview and the karaoke waveform.</summary>
+        private void ClearLoadedEntry()
+        {
             _loadedPlaylistEntry = null;
             _isPlaybackActive = false;
             _hasPlaybackStartedForLoadedEntry = false;
             StopPreviewPlayback();
             _karaokeWaveform = WaveformData.Empty;
             DrawWaveform(WaveformLeftCanvas, WaveformLeftPath, _karaokeWaveform);
-            ResumeBackgroundMusicAfterKaraoke();
-            UpdateTransportState(false, false);
-            PublishRemoteState();
         }
 
         /// <summary>
