@@ -365,7 +365,9 @@ public partial class MainWindow : Window
         PreviewNextSingerOverlayPanel.Background = new SolidColorBrush(Color.FromArgb(0xCC, 0, 0, 0));
         PreviewNextSingerOverlayPanel.VerticalAlignment = VerticalAlignment.Bottom;
         PreviewNextSingerOverlayPanel.Padding = new Thickness(8);
-        PreviewNextSingerOverlayPanel.Child = AddChildren(new StackPanel(), Label("Next singer"), PreviewNextSingerNameTextBlock, PreviewNextSingerTrackTextBlock);
+        var nextSingerLabel = Label("Next singer");
+        nextSingerLabel.Foreground = Brushes.Gold;
+        PreviewNextSingerOverlayPanel.Child = AddChildren(new StackPanel(), nextSingerLabel, PreviewNextSingerNameTextBlock, PreviewNextSingerTrackTextBlock);
         foreach (var layer in new UIElement[] { PreviewKaraokeViewbox, PreviewVideoView, PreviewYouTubeView, PreviewAudioOnlyView, PreviewNextSingerOverlayPanel })
         {
             layer.Visibility = Visibility.Collapsed;
