@@ -1,6 +1,5 @@
 using System.IO;
 using System.Windows;
-using System.Windows.Media.Imaging;
 using ZalsaTia.Professional.Models;
 using ZalsaTia.Professional.Services;
 
@@ -163,17 +162,6 @@ public partial class OnlineRequestsSetupWindow : Window
 
         SessionTextBlock.Text = $"Session {requests.SessionCode}, open until {requests.ExpiresUtc?.ToLocalTime():g}";
         ResponderUrlTextBox.Text = requests.ResponderUrl;
-        QrCodeImage.Source = File.Exists(AppPaths.OnlineRequestQrPath) ? LoadImage(AppPaths.OnlineRequestQrPath) : null;
-    }
-
-    /// <summary>Read into memory, so the file can be written again while it is shown.</summary>
-    private static BitmapImage LoadImage(string path)
-    {
-        var image = new BitmapImage();
-        image.BeginInit();
-        image.CacheOption = BitmapCacheOption.OnLoad;
-        image.UriSource = new Uri(path, UriKind.Absolute);
-        image.EndInit();
-        return image;
+        QrCodeImage.Source = File.Exists(AppPaths.OnlineRequestQrPath) ? OnlineRequestQrCodeService.LoadBitmap(AppPaths.OnlineRequestQrPath) : null;
     }
 }

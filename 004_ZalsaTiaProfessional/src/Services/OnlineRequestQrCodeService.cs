@@ -119,7 +119,7 @@ namespace ZalsaTia.Professional.Services
             return AppPaths.OnlineRequestPosterPath;
         }
 
-        private static BitmapImage LoadBitmap(string path)
+        internal static BitmapImage LoadBitmap(string path)
         {
             var bitmap = new BitmapImage();
             bitmap.BeginInit();
