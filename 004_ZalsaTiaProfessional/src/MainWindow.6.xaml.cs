@@ -667,8 +667,13 @@ namespace ZalsaTia.Professional
             _backgroundMusicEntries.Clear();
             foreach (var filePath in _settings.BackgroundMusicFilePaths.Where(File.Exists))
             {
-                _backgroundMusicEntries.Add(new BackgroundMusicEntry { FilePath = filePath, TrackTitle = Path.GetFileNameWithoutExtension(filePath) });
+                _backgroundMusicEntries.Add(CreateBackgroundMusicEntry(filePath));
             }
+        }
+
+        private static BackgroundMusicEntry CreateBackgroundMusicEntry(string filePath)
+        {
+            return new BackgroundMusicEntry { FilePath = filePath, TrackTitle = Path.GetFileNameWithoutExtension(filePath) };
         }
 
         private void SaveBackgroundMusicEntries()
@@ -880,7 +885,7 @@ namespace ZalsaTia.Professional
 
             foreach (var filePath in dialog.FileNames)
             {
-                _backgroundMusicEntries.Add(new BackgroundMusicEntry { FilePath = filePath, TrackTitle = Path.GetFileNameWithoutExtension(filePath) });
+                _backgroundMusicEntries.Add(CreateBackgroundMusicEntry(filePath));
             }
 
             SaveBackgroundMusicEntries();
