@@ -1,12 +1,15 @@
 // Stand-in for the SoundTouch processor of SoundTouch.Net, which no reachable registry serves.
-// A small real tempo and pitch change: linear resampling for pitch, then an overlap-add time
-// stretch that restores the length and applies the tempo.
+// A small real tempo and pitch change: linear resampling for pitch, then a waveform-similarity
+// overlap-add time stretch that restores the length and applies the tempo.
+using System.Runtime.InteropServices;
+
 namespace SoundTouch;
 
 public sealed class SoundTouchProcessor
 {
     private readonly int _channels;
     private readonly int _frameLength;
+    private readonly int _seekRadius;
     private readonly float[] _window;
     private readonly float[] _accumulator;
     private readonly float[] _lastInputFrame;
@@ -14,12 +17,16 @@ public sealed class SoundTouchProcessor
     private readonly List<float> _output = new();
     private double _resamplePosition;
     private double _analysisPosition;
+    // Input frame that follows the previous frame's first half; -1 until a frame was added.
+    private int _naturalPosition = -1;
 
     public SoundTouchProcessor(int sampleRate, int channels)
     {
         _channels = Math.Max(1, channels);
         // 40 ms frames with a periodic Hann window: at half-frame hops the windows sum to one.
         _frameLength = Math.Max(2, sampleRate / 25 / 2 * 2);
+        // 12.5 ms either way spans a whole period of tones down to 40 Hz.
+        _seekRadius = sampleRate / 80;
         _window = new float[_frameLength];
         for (var i = 0; i < _frameLength; i++)
         {
@@ -67,6 +74,7 @@ public sealed class SoundTouchProcessor
         Array.Clear(_lastInputFrame);
         _resamplePosition = 0;
         _analysisPosition = 0;
+        _naturalPosition = -1;
     }
 
     private double PitchRatio => Math.Pow(2, PitchSemiTones / 12.0);
@@ -109,30 +117,73 @@ public sealed class SoundTouchProcessor
     /// <summary>
     /// Windowed frames are added every half frame of output but taken every half frame times
     /// tempo / pitch ratio of input, so the output runs at the tempo with the resampled pitch.
+    /// Each frame is moved by up to the seek radius to where it best continues the previous one
+    /// (waveform-similarity overlap-add), so the waves add in phase and the pitch stays.
     /// </summary>
     private void Stretch()
     {
         var synthesisHop = _frameLength / 2;
         var analysisHop = synthesisHop * Tempo / PitchRatio;
-        var availableFrames = _stretchInput.Count / _channels;
+        var input = CollectionsMarshal.AsSpan(_stretchInput);
+        var availableFrames = input.Length / _channels;
 
-        while ((int)_analysisPosition + _frameLength <= availableFrames)
+        while (Math.Max((int)_analysisPosition + _seekRadius, _naturalPosition) + _frameLength <= availableFrames)
         {
-            var start = (int)_analysisPosition * _channels;
+            var frameStart = FindBestFrameStart(input, (int)_analysisPosition);
+            var start = frameStart * _channels;
             for (var i = 0; i < _accumulator.Length; i++)
             {
-                _accumulator[i] += _stretchInput[start + i] * _window[i / _channels];
+                _accumulator[i] += input[start + i] * _window[i / _channels];
             }
 
             var hopSamples = synthesisHop * _channels;
             _output.AddRange(_accumulator.AsSpan(0, hopSamples));
             Array.Copy(_accumulator, hopSamples, _accumulator, 0, _accumulator.Length - hopSamples);
             Array.Clear(_accumulator, _accumulator.Length - hopSamples, hopSamples);
+            _naturalPosition = frameStart + synthesisHop;
             _analysisPosition += analysisHop;
         }
 
-        var consumedFrames = Math.Min((int)_analysisPosition, availableFrames);
+        var consumedFrames = Math.Clamp(Math.Min((int)_analysisPosition - _seekRadius, _naturalPosition), 0, availableFrames);
         _stretchInput.RemoveRange(0, consumedFrames * _channels);
         _analysisPosition -= consumedFrames;
+        _naturalPosition -= consumedFrames;
+    }
+
+    /// <summary>
+    /// The start within the seek radius of the nominal one whose first half, the part that
+    /// overlaps the previous frame's tail, correlates best (normalised) with the input that
+    /// naturally follows the previous frame. The first frame after a Clear has nothing to match.
+    /// </summary>
+    private int FindBestFrameStart(ReadOnlySpan<float> input, int nominalStart)
+    {
+        if (_naturalPosition < 0)
+        {
+            return nominalStart;
+        }
+
+        var overlapSamples = _frameLength / 2 * _channels;
+        var natural = input.Slice(_naturalPosition * _channels, overlapSamples);
+        var bestStart = nominalStart;
+        var bestScore = double.NegativeInfinity;
+        for (var candidate = Math.Max(0, nominalStart - _seekRadius); candidate <= nominalStart + _seekRadius; candidate++)
+        {
+            var frame = input.Slice(candidate * _channels, overlapSamples);
+            float correlation = 0, energy = 1e-9f;
+            for (var i = 0; i < overlapSamples; i++)
+            {
+                correlation += frame[i] * natural[i];
+                energy += frame[i] * frame[i];
+            }
+
+            var score = correlation / Math.Sqrt(energy);
+            if (score > bestScore)
+            {
+                bestScore = score;
+                bestStart = candidate;
+            }
+        }
+
+        return bestStart;
     }
 }
