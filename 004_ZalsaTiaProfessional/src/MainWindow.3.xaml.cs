@@ -121,7 +121,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Where a dragged entry would land: before the row under the pointer, or after it in the
-    /// row's lower half; below the last row it goes to the end. Also gives the indicator's top.
+    /// row's lower half; below the last row it goes to the end. Also gives the indicator's top:
+    /// under the last row, or the grid's bottom edge while that row is virtualised out of view.
     /// </summary>
     private (int Index, double Top) GetPlaylistDropTarget(DragEventArgs e)
     {
@@ -137,7 +138,7 @@ public partial class MainWindow : Window
             ? null
             : PlaylistDataGrid.ItemContainerGenerator.ContainerFromItem(_playlistEntries[^1]) as DataGridRow;
         var bottom = lastRow is null
-            ? PlaylistDataGrid.ColumnHeaderHeight
+            ? PlaylistDataGrid.ActualHeight
             : lastRow.TranslatePoint(new Point(0, lastRow.ActualHeight), PlaylistDataGrid).Y;
         return (_playlistEntries.Count, bottom);
     }
