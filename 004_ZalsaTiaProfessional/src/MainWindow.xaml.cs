@@ -1201,9 +1201,13 @@ public partial class MainWindow : Window
         SelectPlaybackDisplay(_settings.PlaybackDisplayDeviceName ?? string.Empty);
     }
 
+    /// <summary>
+    /// Refilling the list reselects the saved display; only a different display is a new choice.
+    /// </summary>
     private void PlaybackDisplayComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (_isInitializing || PlaybackDisplayComboBox.SelectedItem is not PlaybackDisplayOption display)
+        if (_isInitializing || PlaybackDisplayComboBox.SelectedItem is not PlaybackDisplayOption display ||
+            string.Equals(display.DeviceName, _settings.PlaybackDisplayDeviceName, StringComparison.OrdinalIgnoreCase))
         {
             return;
         }
