@@ -159,8 +159,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The main window has no XAML: this builds its layout from the fields above, in the plainest
-    /// form, and then wires every handler through ConnectMainWindowElements. The search popup, the
-    /// context menu and the grid columns are placed there, not here.
+    /// form, and then wires every handler through ConnectMainWindowElements. The search popup's
+    /// list, the context menu's items and the grid columns are added there, not here.
     /// </summary>
     private void InitializeComponent()
     {
@@ -198,6 +198,19 @@ public partial class MainWindow : Window
         LicenseDetailsMenuItem.Header = "_License Details...";
         CheckForUpdatesMenuItem.Header = "Check for _Updates";
         AboutMenuItem.Header = "_About";
+        RequestLibrarySearchMenuItem.Header = "Search _Library";
+        RequestYouTubeSearchMenuItem.Header = "Search _YouTube...";
+        RequestChooseFileMenuItem.Header = "Choose _File...";
+        RejectRequestMenuItem.Header = "_Reject Request";
+        PlayNextMenuItem.Header = "Play _Next";
+        MarkFavoriteMenuItem.Header = "Mark _Favorite";
+        UnmarkFavoriteMenuItem.Header = "_Unmark Favorite";
+        MarkBadMenuItem.Header = "Mark _Bad";
+        MarkPlayedMenuItem.Header = "Mark _Played";
+        MarkNotPlayedMenuItem.Header = "Mark No_t Played";
+        EditPlaylistEntryMenuItem.Header = "_Edit Singer, Key and Tempo...";
+        EditCommentMenuItem.Header = "Edit _Comment...";
+        RemovePlaylistEntryMenuItem.Header = "Re_move";
         var menu = new Menu();
         menu.Items.Add(MenuGroup("_File", BrowseMenuItem, new Separator(), ExitMenuItem));
         menu.Items.Add(MenuGroup(
@@ -344,6 +357,8 @@ public partial class MainWindow : Window
         playlistColumn.RowDefinitions[3].Height = new GridLength(1, GridUnitType.Star);
 
         SetSlider(MasterVolumeSlider, 100, 200);
+        // The mute button is painted dark (UpdateMonitorMuteButton), so its glyph is light.
+        MonitorMuteButton.Foreground = Brushes.White;
         var volumeRow = AddChildren(new StackPanel { Orientation = Orientation.Horizontal }, Label("Karaoke volume"), MasterVolumeSlider, MasterVolumeValueTextBlock, MonitorMuteButton);
 
         // Preview layers, as on the playback display: background, CD+G, video, YouTube, the
@@ -407,8 +422,9 @@ public partial class MainWindow : Window
             AddChildren(new WrapPanel(), AutoQueueCheckBox, AutoQueueSecondsTextBox, Label("seconds")),
             AddChildren(new WrapPanel(), Label("Display"), PlaybackDisplayComboBox, DisplayActiveCheckBox, FullscreenCheckBox));
 
-        // Meters and waveforms: left meter and panel for the karaoke track, right for background
-        // music.
+        // Meters and waveforms: the meters are the left and right channels of the karaoke track
+        // and background music together; the left panel is the karaoke track's waveform, the right
+        // one background music's.
         SetMeter(VuMeterLeftBar, VuMeterLeftCanvas, VuMeterLeftFillRectangle, VuMeterLeftRedRectangle);
         SetMeter(VuMeterRightBar, VuMeterRightCanvas, VuMeterRightFillRectangle, VuMeterRightRedRectangle);
         SetWaveform(WaveformLeftCanvas, WaveformLeftPath, WaveformKaraokePositionLine);
