@@ -129,13 +129,17 @@ namespace ZalsaTia.Professional
             _hasPlaybackStartedForLoadedEntry = false;
             try
             {
-                await mediaWindow.LoadAsync(
+                // False when a later open replaced this one while it loaded.
+                if (!await mediaWindow.LoadAsync(
                     media,
                     entry.KeyChange,
                     SupportsTempoChange(entry) ? entry.TempoChangePercent : 0,
                     _settings.KaraokeAutoQueueEnabled,
                     GetEffectiveAutoQueueSeconds(),
-                    autoplay);
+                    autoplay))
+                {
+                    return;
+                }
             }
             catch (Exception exception)
             {
