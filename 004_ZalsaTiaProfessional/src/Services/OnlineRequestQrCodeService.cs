@@ -124,8 +124,10 @@ namespace ZalsaTia.Professional.Services
             var bitmap = new BitmapImage();
             bitmap.BeginInit();
             // OnLoad decodes the whole image during EndInit, so the file is not held open. Freeze
-            // lets the bitmap be used from any thread.
+            // lets the bitmap be used from any thread. The poster and the code are rewritten at the
+            // same paths, so WPF's image cache must not hand back an earlier picture.
             bitmap.CacheOption = BitmapCacheOption.OnLoad;
+            bitmap.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
             bitmap.UriSource = new Uri(path);
             bitmap.EndInit();
             bitmap.Freeze();
