@@ -203,7 +203,7 @@ public partial class MainWindow : Window
             Comment = string.Empty
         };
 
-        InsertPlaylistEntry(entry, allowDuplicatePrompt: false, selectEntry: false, allowDuplicateWithoutPrompt: false);
+        InsertPlaylistEntry(entry, allowDuplicatePrompt: false, selectEntry: false, allowDuplicateWithoutPrompt: false, resolveRequest: false);
     }
 
     private async Task UpdateOnlineRequestStatusAsync(PlaylistEntry requestEntry, string status)
@@ -259,8 +259,8 @@ public partial class MainWindow : Window
         RememberSingerName(entry.SingerName);
 
         // A pending request resolution is replaced in place, so the chosen track takes the
-        // request's queue slot instead of being inserted; web remote additions pass resolveRequest
-        // false and never consume it.
+        // request's queue slot instead of being inserted; web remote additions and imported online
+        // requests pass resolveRequest false and never consume it.
         if (resolveRequest && _requestResolutionEntry is not null && _playlistEntries.Contains(_requestResolutionEntry))
         {
             var resolvedRequestEntry = _requestResolutionEntry;
