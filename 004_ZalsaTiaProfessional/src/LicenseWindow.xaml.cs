@@ -25,9 +25,14 @@ public partial class LicenseWindow : Window
         _settings = settings;
         _settingsService = settingsService;
         _isLicensed = isLicensed;
-        StatusTextBlock.Text = statusMessage ?? string.Empty;
         HideAtStartupCheckBox.IsChecked = settings.HideLicensedStartupSplash;
         UpdateState();
+        // An ended trial, which UpdateState reports, explains the gate better than the check's
+        // message.
+        if (string.IsNullOrEmpty(StatusTextBlock.Text))
+        {
+            StatusTextBlock.Text = statusMessage ?? string.Empty;
+        }
     }
 
     private async void ActivateButton_Click(object sender, RoutedEventArgs e)
