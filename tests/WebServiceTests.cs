@@ -23,6 +23,7 @@ public sealed class WebServiceTests
         Assert.Equal((UpdateCheckStatus.UpdateAvailable, "2.1.0", "2.0.5", true), (newer.Status, newer.LatestVersion, newer.CurrentVersion, newer.IsMandatory));
         Assert.Equal(new Uri("https://downloads.example/notes"), newer.ReleaseNotesUri);
         Assert.Equal(UpdateCheckStatus.UpToDate, (await new UpdateService(null, manifestUri, new Version(2, 1, 0)).CheckForUpdatesAsync()).Status);
+        Assert.Equal("2.0.5.0", (await new UpdateService(null, manifestUri, null).CheckForUpdatesAsync()).CurrentVersion);
         Assert.Equal(UpdateCheckStatus.Unavailable, (await new UpdateService(null, new Uri(baseUri, "broken.json"), null).CheckForUpdatesAsync()).Status);
 
         await server.DisposeAsync();
