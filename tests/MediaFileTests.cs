@@ -141,19 +141,17 @@ public sealed class MediaFileTests : IDisposable
     }
 
     [Fact]
-    public async Task WaveformHasItsSlicesAndLengthFromSamplesOrAFile()
+    public async Task WaveformHasItsSlicesFromSamplesOrAFile()
     {
         var format = WaveFormat.CreateIeeeFloatWaveFormat(8000, 1);
         var samples = new float[16000];
         Array.Fill(samples, 0.5f, 8000, 8000);
         var waveform = WaveformData.FromSamples(new RawSamples(format, samples), 4);
         Assert.Equal([0f, 0f, 0.5f, 0.5f], waveform.Peaks);
-        Assert.Equal(TimeSpan.FromSeconds(2), waveform.Duration);
 
         var wav = Path.Combine(_folder, "tone.wav");
         WaveFileWriter.CreateWaveFile16(wav, new RawSamples(format, samples));
         var fromFile = await WaveformData.LoadAsync(wav, 2);
-        Assert.Equal(TimeSpan.FromSeconds(2), fromFile.Duration);
         Assert.Equal(0.5f, fromFile.Peaks[1], 0.01f);
         Assert.Same(WaveformData.Empty, WaveformData.FromSamples(new RawSamples(format, []), 4));
     }

@@ -5,26 +5,24 @@ namespace ZalsaTia.Professional.Services;
 
 /// <summary>
 /// The outline of a track for a waveform panel: the loudest sample of each of a fixed number of
-/// equal time slices (0..1, all channels together) and the track's length.
+/// equal time slices (0..1, all channels together).
 /// </summary>
 public sealed class WaveformData
 {
-    private WaveformData(IReadOnlyList<float> peaks, TimeSpan duration)
+    private WaveformData(IReadOnlyList<float> peaks)
     {
         Peaks = peaks;
-        Duration = duration;
     }
 
-    public static WaveformData Empty { get; } = new([], TimeSpan.Zero);
+    public static WaveformData Empty { get; } = new([]);
 
     public IReadOnlyList<float> Peaks { get; }
-    public TimeSpan Duration { get; }
 
     /// <summary>
     /// Decodes the file on a worker thread. A karaoke zip is read through its MP3; other files go
     /// straight to AudioFileReader. Decoding errors reach the caller.
     /// </summary>
-    public static Task<WaveformData> LoadAsync(string filePath, int bucketCount, CancellationToken cancellationToken = default) =>
+    public static Task<WaveformData> LoadAsync(string filePath, int bucketCount) =>
         Task.Run(() =>
         {
             if (Path.GetExtension(filePath).Equals(".zip", StringComparison.OrdinalIgnoreCase))
@@ -32,28 +30,26 @@ public sealed class WaveformData
                 // The reader is disposed before the archive, whose folder is deleted then.
                 using var archive = KaraokeArchiveExtractor.Extract(filePath);
                 using var archiveReader = new AudioFileReader(archive.Mp3Path);
-                return FromSamples(archiveReader, bucketCount, cancellationToken);
+                return FromSamples(archiveReader, bucketCount);
             }
 
             using var reader = new AudioFileReader(filePath);
-            return FromSamples(reader, bucketCount, cancellationToken);
-        }, cancellationToken);
+            return FromSamples(reader, bucketCount);
+        });
 
     /// <summary>
     /// Reads the provider to its end. Peaks are first kept per 10 ms, because the length is known
     /// only at the end, and then folded into bucketCount slices.
     /// </summary>
-    public static WaveformData FromSamples(ISampleProvider samples, int bucketCount, CancellationToken cancellationToken = default)
+    public static WaveformData FromSamples(ISampleProvider samples, int bucketCount)
     {
         var format = samples.WaveFormat;
         var blockLength = Math.Max(1, format.SampleRate / 100) * format.Channels;
         var buffer = new float[blockLength];
         var blockPeaks = new List<float>();
-        long sampleCount = 0;
         int read;
         while ((read = samples.Read(buffer, 0, blockLength)) > 0)
         {
-            cancellationToken.ThrowIfCancellationRequested();
             var peak = 0f;
             for (var i = 0; i < read; i++)
             {
@@ -61,7 +57,6 @@ public sealed class WaveformData
             }
 
             blockPeaks.Add(Math.Min(1f, peak));
-            sampleCount += read;
         }
 
         if (blockPeaks.Count == 0 || bucketCount <= 0)
@@ -79,6 +74,6 @@ public sealed class WaveformData
             peaks[bucket] = blockPeaks.GetRange(first, end - first).Max();
         }
 
-        return new WaveformData(peaks, TimeSpan.FromSeconds((double)sampleCount / format.Channels / format.SampleRate));
+        return new WaveformData(peaks);
     }
 }
