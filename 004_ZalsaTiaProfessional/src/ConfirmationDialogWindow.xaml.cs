@@ -15,7 +15,7 @@ public partial class ConfirmationDialogWindow : Window
 
     private void ConfirmButton_Click(object sender, RoutedEventArgs e)
     {
-        // ShowDialog returns true only through this button; Cancel and closing give false.
+        // ShowDialog returns true only through this button; Cancel gives false, and closing null.
         DialogResult = true;
     }
 

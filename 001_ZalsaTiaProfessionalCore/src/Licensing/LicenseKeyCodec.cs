@@ -18,7 +18,8 @@ public static class LicenseKeyCodec
 
     /// <summary>
     /// The project holds no key format and no verification key, so no key can be checked offline:
-    /// every key is refused here, and a licence can only come through the licence server.
+    /// every key is refused here. LicenseService checks a key here before it asks the licence
+    /// server, so no key that this refuses reaches that server either.
     /// </summary>
     public static LicenseKeyValidationResult Validate(string licenseKey) =>
         new(false, "The license key is not valid.", NormalizeLicenseKey(licenseKey), string.Empty, string.Empty, Guid.Empty);
