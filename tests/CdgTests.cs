@@ -66,6 +66,30 @@ public sealed class CdgTests
         Assert.Equal(2, decoder.CreateVisibleColorIndexBuffer()[0]);
     }
 
+    /// <summary>
+    /// A solid colour-2 tile in the bottom-right cell of a colour-1 screen, then one scroll right and
+    /// down: ScrollCopy wraps it round to the top-left cell, and ScrollPreset fills that cell with 3.
+    /// </summary>
+    [Fact]
+    public void ScrollCopyWrapsTheLeavingEdgeAndScrollPresetFillsIt()
+    {
+        var tile = new byte[16];
+        tile[1] = 2;
+        tile[2] = 17;
+        tile[3] = 49;
+        Array.Fill(tile, (byte)0x3F, 4, 12);
+
+        foreach (var (instruction, topLeft) in new[] { (CdgInstruction.ScrollCopy, 2), (CdgInstruction.ScrollPreset, 3) })
+        {
+            byte[][] packets = [Packet(CdgInstruction.MemoryPreset, 1), Packet(CdgInstruction.TileBlock, tile), Packet(instruction, 3, 0x20, 0x20)];
+            var decoder = new CdgDecoder(CdgDocument.Parse(packets.SelectMany(packet => packet).ToArray()));
+            decoder.SeekToPacket(3);
+
+            Assert.Equal(topLeft, decoder.PixelIndexes.Span[0]);
+            Assert.Equal(1, decoder.PixelIndexes.Span[^1]);
+        }
+    }
+
     [Fact]
     public void RenderedFrameIsOpaqueBgra()
     {

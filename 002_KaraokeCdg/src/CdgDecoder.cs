@@ -391,9 +391,10 @@ public sealed class CdgDecoder
                     sourceY >= CdgConstants.FullHeight)
                 {
                     // Pixels uncovered by the shift get the fill colour for ScrollPreset. For
-                    // ScrollCopy they keep their current value.
+                    // ScrollCopy they take the pixels that left the opposite edge.
                     _pixelIndexes[destinationIndex] = copy
-                        ? _pixelIndexes[destinationIndex]
+                        ? source[(sourceY + CdgConstants.FullHeight) % CdgConstants.FullHeight * CdgConstants.FullWidth +
+                                 (sourceX + CdgConstants.FullWidth) % CdgConstants.FullWidth]
                         : fillColor;
 
                     continue;
