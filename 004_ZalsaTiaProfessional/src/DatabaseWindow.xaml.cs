@@ -199,19 +199,25 @@ public partial class DatabaseWindow : Window
             return;
         }
 
-        // Unlike cleanup, this runs on the UI thread and is not wrapped in try/catch. The saved
-        // folder list is left as it is.
-        _libraryIndexService.ClearDatabase();
-        DatabaseChanged = true;
-        ResetProgressBar();
-        UpdateTrackCountDisplay();
-        UpdateStatus("Database cleared.");
+        // Unlike cleanup, this runs on the UI thread. The saved folder list is left as it is.
+        try
+        {
+            _libraryIndexService.ClearDatabase();
+            DatabaseChanged = true;
+            ResetProgressBar();
+            UpdateTrackCountDisplay();
+            UpdateStatus("Database cleared.");
+        }
+        catch (Exception ex)
+        {
+            System.Windows.MessageBox.Show(this, ex.Message, "Clear Database Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+            UpdateStatus("Clear failed.");
+        }
     }
 
     /// <summary>
     /// The database path is changed on the index service before the switch is known to succeed. If
-    /// initialization fails, the service is left pointing at the failed path, while the combo box
-    /// goes back to the previous entry.
+    /// initialization fails, the combo box and the service both go back to the previous entry.
     /// </summary>
     private void DatabaseSelectorComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
@@ -277,6 +283,7 @@ public partial class DatabaseWindow : Window
         catch (Exception ex)
         {
             ShowDatabaseAccessError("Unable to create the database.", ex);
+            RestorePreviousDatabaseSelection();
         }
     }
 
@@ -304,6 +311,7 @@ public partial class DatabaseWindow : Window
         catch (Exception ex)
         {
             ShowDatabaseAccessError("Unable to open the database.", ex);
+            RestorePreviousDatabaseSelection();
         }
     }
 
@@ -765,8 +773,9 @@ public partial class DatabaseWindow : Window
     }
 
     /// <summary>
-    /// Events are suppressed so that restoring the old selection does not switch databases again.
-    /// If the old path is no longer listed, the selection becomes empty.
+    /// Events are suppressed so that restoring the old selection does not switch databases again;
+    /// the index service is pointed back at the old path here instead. If the old path is no longer
+    /// listed, the selection becomes empty.
     /// </summary>
     private void RestorePreviousDatabaseSelection()
     {
@@ -779,6 +788,7 @@ public partial class DatabaseWindow : Window
                 return;
             }
 
+            _libraryIndexService.SetDatabasePath(_lastSelectedDatabasePath);
             var previousDatabase = _databaseProfiles.FirstOrDefault(profile => string.Equals(profile.DatabasePath, _lastSelectedDatabasePath, StringComparison.OrdinalIgnoreCase));
             DatabaseSelectorComboBox.SelectedItem = previousDatabase;
         }
