@@ -99,9 +99,9 @@ public partial class FileRenamerWindow : Window
         SelectedFolderTextBox.Text = _selectedFolderPath;
 
         // These names are used only to guess the delimiter and source format. BuildPreview scans
-        // the folder again itself.
+        // the folder again itself. Subfolders that cannot be opened are skipped.
         var files = Directory
-            .EnumerateFiles(_selectedFolderPath, "*.*", SearchOption.AllDirectories)
+            .EnumerateFiles(_selectedFolderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 })
             .Where(path =>
             {
                 var extension = Path.GetExtension(path);
@@ -303,7 +303,7 @@ public partial class FileRenamerWindow : Window
 
     private void SwapArtistTitleMenuItem_Click(object sender, RoutedEventArgs e)
     {
-        if (PreviewDataGrid.SelectedItem is not FileRenamePreviewItem item)
+        if (_isBusy || PreviewDataGrid.SelectedItem is not FileRenamePreviewItem item)
         {
             return;
         }
@@ -350,12 +350,13 @@ public partial class FileRenamerWindow : Window
     }
 
     /// <summary>
-    /// The folder button and the grid are not disabled here. Grid edits are blocked through _isBusy
+    /// The grid is not disabled here. Grid edits and the swap menu item are blocked through _isBusy
     /// instead.
     /// </summary>
     private void SetBusyState(bool isBusy)
     {
         _isBusy = isBusy;
+        SelectFolderButton.IsEnabled = !isBusy;
         ApplyChangesButton.IsEnabled = !isBusy;
         CloseButton.IsEnabled = !isBusy;
         SourceFormatComboBox.IsEnabled = !isBusy;

@@ -60,7 +60,7 @@ public sealed class KaraokeZipRenameService
 
     /// <summary>
     /// One row for every zip and MP4 below the folder, with its fields read in the source format
-    /// and its new name worked out.
+    /// and its new name worked out. Subfolders that cannot be opened are skipped.
     /// </summary>
     public List<FileRenamePreviewItem> BuildPreview(
         string folder,
@@ -74,7 +74,7 @@ public sealed class KaraokeZipRenameService
         int titlePosition)
     {
         var items = new List<FileRenamePreviewItem>();
-        foreach (var filePath in Directory.EnumerateFiles(folder, "*.*", SearchOption.AllDirectories)
+        foreach (var filePath in Directory.EnumerateFiles(folder, "*.*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 })
                      .Where(path => Path.GetExtension(path).ToLowerInvariant() is ".zip" or ".mp4")
                      .Order(StringComparer.OrdinalIgnoreCase))
         {
