@@ -409,14 +409,14 @@ public partial class MainWindow : Window
             return;
         }
 
-        // All entries are removed before inserting so the target index refers to the list without
-        // them; it is clamped because removals before it can leave it past the end.
+        // All entries are removed before inserting, and the target index is worked out again on
+        // the list without them, so entries taken from above the loaded entry land right after it.
         foreach (var entry in orderedEntriesToMove)
         {
             _playlistEntries.Remove(entry);
         }
 
-        targetIndex = Math.Clamp(targetIndex, 0, _playlistEntries.Count);
+        targetIndex = GetNextQueueInsertIndex(orderedEntriesToMove);
 
         // Inserting at an increasing index keeps the moved entries in their original relative
         // order.
