@@ -78,6 +78,9 @@ public sealed class LibraryIndexServiceTests : IDisposable
         _service.SetTrackComment(PlaylistSourceType.YouTube, "dQw4w9WgXcQ", "Video");
 
         Assert.Equal(_service.GetTrackComment(PlaylistSourceType.LocalFile, track.ToUpperInvariant()), Assert.Single(_service.Search("waterloo")).Comment);
+        _service.SetTrackComment(PlaylistSourceType.LocalFile, CreateFile("Songs/Beyoncé - Halo.zip"), "Duet");
+        Scan(Songs);
+        Assert.Equal("Duet", Assert.Single(_service.Search("halo")).Comment);
         Assert.Equal("Video", _service.GetTrackComment(PlaylistSourceType.YouTube, "dQw4w9WgXcQ"));
         Assert.Equal(string.Empty, _service.GetTrackComment(PlaylistSourceType.YouTube, "other"));
 

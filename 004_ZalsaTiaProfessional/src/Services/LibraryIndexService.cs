@@ -786,7 +786,11 @@ ORDER BY file_name, file_path;";
             Directory.CreateDirectory(directory);
         }
 
-        return new SqliteConnection($"Data Source={DatabasePath}");
+        var connection = new SqliteConnection($"Data Source={DatabasePath}");
+        // SQLite's own UPPER changes only ASCII letters, while comment keys are upper-cased with
+        // .NET's invariant rules, so UPPER is replaced to make the search join use the same rules.
+        connection.CreateFunction("upper", (string? value) => value?.ToUpperInvariant(), isDeterministic: true);
+        return connection;
     }
 
     /// <summary>
