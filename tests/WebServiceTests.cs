@@ -81,19 +81,17 @@ public sealed class WebServiceTests
         Assert.Equal(expected, QrCodeOverlayPositionService.Normalize(position));
     }
 
-    /// <summary>
-    /// Runs on port 80 of this machine: the client drops explicit ports for its live socket.
-    /// </summary>
     [Fact]
     public async Task OnlineRequestsFlowFromASingerToTheHostThroughTheStandIn()
     {
-        await using var standIn = RequestServiceStandIn.Create(["--urls", "http://127.0.0.1:80"]);
+        await using var standIn = RequestServiceStandIn.Create(["--urls", "http://127.0.0.1:0"]);
         await standIn.StartAsync();
         var client = new OnlineRequestService();
-        var settings = new OnlineRequestSettings { ServiceBaseUrl = "http://127.0.0.1/", DjName = "DJ Ann", SessionDurationHours = 2 };
+        var baseUrl = standIn.Urls.First() + "/";
+        var settings = new OnlineRequestSettings { ServiceBaseUrl = baseUrl, DjName = "DJ Ann", SessionDurationHours = 2 };
 
         var session = await client.CreateSessionAsync(settings);
-        Assert.StartsWith("http://127.0.0.1/r/", session.ResponderUrl);
+        Assert.StartsWith(baseUrl + "r/", session.ResponderUrl);
         (settings.Enabled, settings.SessionId, settings.HostToken, settings.ResponderUrl) = (true, session.SessionId, session.HostToken, session.ResponderUrl);
 
         var connected = new TaskCompletionSource();
@@ -129,6 +127,19 @@ public sealed class WebServiceTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => client.ListRequestsAsync(settings));
         listening.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => listener);
+
+        string? posted = null;
+        var (recorder, recorderUri) = await TestAppData.ServeAsync(async context =>
+        {
+            posted = await new StreamReader(context.Request.Body).ReadToEndAsync();
+            await context.Response.WriteAsync("""{"sessionId":"s","sessionCode":"c","hostToken":"t","responderUrl":"u"}""");
+        });
+        await using (recorder)
+        {
+            await client.CreateSessionAsync(new OnlineRequestSettings { ServiceBaseUrl = recorderUri.ToString(), DjName = null!, VenueName = " The Crown " });
+        }
+
+        Assert.Contains("\"djName\":\"ZalsaTia Professional\",\"venueName\":\"The Crown\",\"currentEvent\":\"\",", posted);
     }
 
     [Fact]

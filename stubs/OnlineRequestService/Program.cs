@@ -1,3 +1,3 @@
-// Stand-in for the outside online request service. Run it on port 80, which the program's
-// client needs for its live socket: dotnet run --project stubs/OnlineRequestService -- --urls http://127.0.0.1:80
+// Stand-in for the outside online request service. Run it on a port of this machine:
+// dotnet run --project stubs/OnlineRequestService -- --urls http://127.0.0.1:5080
 OnlineRequestStandIn.RequestServiceStandIn.Create(args).Run();

@@ -47,12 +47,13 @@ namespace ZalsaTia.Professional.Services
                 throw new InvalidOperationException("A licensed request session requires the official ZalsaTia service.");
             }
 
-            // A blank DJ name is sent as the product name.
+            // A blank DJ name is sent as the product name. The settings hold no event, so the
+            // current event is sent empty.
             using var response = await HttpClient.PostAsJsonAsync(uri, new
             {
                 djName = string.IsNullOrWhiteSpace(settings.DjName) ? "ZalsaTia Professional" : settings.DjName.Trim(),
-                venueName = settings.DjName.Trim(),
-                currentEvent = settings.VenueName.Trim(),
+                venueName = settings.VenueName?.Trim(),
+                currentEvent = string.Empty,
                 durationHours = settings.SessionDurationHours,
                 licenseKey
             }, cancellationToken);
@@ -197,12 +198,12 @@ namespace ZalsaTia.Professional.Services
         private static Uri BuildWebSocketUri(OnlineRequestSettings settings)
         {
             var baseUri = BuildUri(settings, $"/api/request-live?sessionId={Uri.EscapeDataString(settings.SessionId)}");
-            // The https scheme becomes wss and anything else becomes ws. Port -1 drops any
-            // explicit port, so the default port of the new scheme applies.
+            // The https scheme becomes wss and anything else becomes ws. Port -1 drops a default
+            // port, so the default port of the new scheme applies; an explicit port is kept.
             var builder = new UriBuilder(baseUri)
             {
                 Scheme = baseUri.Scheme.Equals(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) ? "wss" : "ws",
-                Port = -1
+                Port = baseUri.IsDefaultPort ? -1 : baseUri.Port
             };
             return builder.Uri;
         }
