@@ -176,7 +176,9 @@ public partial class YouTubeSearchWindow : Window
 
     private async Task SearchAsync()
     {
-        if (string.IsNullOrWhiteSpace(SearchTextBox.Text))
+        // The search button is disabled only while a search runs, so Enter does not start a second
+        // one that would add its rows to the same list.
+        if (!SearchButton.IsEnabled || string.IsNullOrWhiteSpace(SearchTextBox.Text))
         {
             return;
         }

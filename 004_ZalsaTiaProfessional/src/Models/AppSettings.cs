@@ -119,13 +119,15 @@ public sealed class AppSettings
 
         if (Databases.Count > 0)
         {
-            // A selection that no longer matches any profile falls back to the first profile.
+            // A selection that no longer matches any profile falls back to the first profile. The
+            // saved path is normalized first, as the profile paths are.
+            string? lastUsedPath = string.IsNullOrWhiteSpace(LastUsedDatabasePath) ? null : NormalizePath(LastUsedDatabasePath);
             LastUsedDatabasePath = NormalizePath(
                 Databases.Any(profile => string.Equals(
                     profile.DatabasePath,
-                    LastUsedDatabasePath,
+                    lastUsedPath,
                     StringComparison.OrdinalIgnoreCase))
-                    ? LastUsedDatabasePath!
+                    ? lastUsedPath!
                     : Databases[0].DatabasePath!);
             return;
         }

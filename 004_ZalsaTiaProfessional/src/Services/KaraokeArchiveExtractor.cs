@@ -43,25 +43,42 @@ public static class KaraokeArchiveExtractor
         // overwrite each other's files.
         var workingDirectory = Path.Combine(Path.GetTempPath(), "ZalsaTia.Professional", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(workingDirectory);
-        ZipFile.ExtractToDirectory(zipPath, workingDirectory);
-
-        var mp3Files = Directory.GetFiles(workingDirectory, "*.mp3", SearchOption.AllDirectories);
-        var cdgFiles = Directory.GetFiles(workingDirectory, "*.cdg", SearchOption.AllDirectories);
-        // This check comes first so an archive missing one file type gets a clearer message than a
-        // failed pairing.
-        if (mp3Files.Length == 0 || cdgFiles.Length == 0)
-            throw new InvalidDataException("The selected ZIP does not contain both an MP3 file and a CDG file.");
-
-        // The first MP3 that has a CDG with the same name, ignoring case, wins, and any other
-        // pairs are ignored. Its base name becomes the title.
-        foreach (var mp3Path in mp3Files)
+        try
         {
-            var baseName = Path.GetFileNameWithoutExtension(mp3Path);
-            var cdgPath = cdgFiles.FirstOrDefault(path => string.Equals(Path.GetFileNameWithoutExtension(path), baseName, StringComparison.OrdinalIgnoreCase));
-            if (cdgPath is not null)
-                return new KaraokeArchive(workingDirectory, mp3Path, cdgPath, baseName);
-        }
+            ZipFile.ExtractToDirectory(zipPath, workingDirectory);
 
-        throw new InvalidDataException("No matching MP3/CDG pair with the same basename was found in the ZIP file.");
+            var mp3Files = Directory.GetFiles(workingDirectory, "*.mp3", SearchOption.AllDirectories);
+            var cdgFiles = Directory.GetFiles(workingDirectory, "*.cdg", SearchOption.AllDirectories);
+            // This check comes first so an archive missing one file type gets a clearer message than a
+            // failed pairing.
+            if (mp3Files.Length == 0 || cdgFiles.Length == 0)
+                throw new InvalidDataException("The selected ZIP does not contain both an MP3 file and a CDG file.");
+
+            // The first MP3 that has a CDG with the same name, ignoring case, wins, and any other
+            // pairs are ignored. Its base name becomes the title.
+            foreach (var mp3Path in mp3Files)
+            {
+                var baseName = Path.GetFileNameWithoutExtension(mp3Path);
+                var cdgPath = cdgFiles.FirstOrDefault(path => string.Equals(Path.GetFileNameWithoutExtension(path), baseName, StringComparison.OrdinalIgnoreCase));
+                if (cdgPath is not null)
+                    return new KaraokeArchive(workingDirectory, mp3Path, cdgPath, baseName);
+            }
+
+            throw new InvalidDataException("No matching MP3/CDG pair with the same basename was found in the ZIP file.");
+        }
+        catch
+        {
+            // A failed extraction or an archive without a pair leaves nothing behind; like
+            // Dispose, the delete is best effort.
+            try
+            {
+                Directory.Delete(workingDirectory, recursive: true);
+            }
+            catch
+            {
+            }
+
+            throw;
+        }
     }
 }
