@@ -99,9 +99,9 @@ public partial class FileRenamerWindow : Window
         SelectedFolderTextBox.Text = _selectedFolderPath;
 
         // These names are used only to guess the delimiter and source format. BuildPreview scans
-        // the folder again itself. Subfolders that cannot be opened are skipped.
+        // the folder again itself, with the same options.
         var files = Directory
-            .EnumerateFiles(_selectedFolderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 })
+            .EnumerateFiles(_selectedFolderPath, "*.*", KaraokeZipRenameService.FolderScanOptions)
             .Where(path =>
             {
                 var extension = Path.GetExtension(path);

@@ -16,6 +16,12 @@ public sealed class KaraokeZipRenameService
     private const string SkippedItemsLogName = "rename-skipped.log";
     private static readonly string[] DelimiterCandidates = [" - ", " _ ", "_", "-"];
 
+    /// <summary>
+    /// Every file below a folder, hidden ones included. Subfolders that cannot be opened are
+    /// skipped, because IgnoreInaccessible is on by default.
+    /// </summary>
+    internal static readonly EnumerationOptions FolderScanOptions = new() { RecurseSubdirectories = true, AttributesToSkip = 0 };
+
     public sealed record FileRenameProgress(int ProcessedItems, int TotalItems, string CurrentFilePath);
 
     public sealed record FileRenameResult(string FilePath, bool Success, string? ErrorMessage);
@@ -60,7 +66,7 @@ public sealed class KaraokeZipRenameService
 
     /// <summary>
     /// One row for every zip and MP4 below the folder, with its fields read in the source format
-    /// and its new name worked out. Subfolders that cannot be opened are skipped.
+    /// and its new name worked out.
     /// </summary>
     public List<FileRenamePreviewItem> BuildPreview(
         string folder,
@@ -74,7 +80,7 @@ public sealed class KaraokeZipRenameService
         int titlePosition)
     {
         var items = new List<FileRenamePreviewItem>();
-        foreach (var filePath in Directory.EnumerateFiles(folder, "*.*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 })
+        foreach (var filePath in Directory.EnumerateFiles(folder, "*.*", FolderScanOptions)
                      .Where(path => Path.GetExtension(path).ToLowerInvariant() is ".zip" or ".mp4")
                      .Order(StringComparer.OrdinalIgnoreCase))
         {
