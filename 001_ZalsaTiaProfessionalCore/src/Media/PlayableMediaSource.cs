@@ -1,7 +1,5 @@
 namespace ZalsaTia.Professional.Core.Media;
 
-using System.IO;
-
 public sealed record PlayableMediaSource(string DisplayName, string Location, MediaSourceKind Kind, string SourceLabel, MediaCapabilities Capabilities)
 {
     public static PlayableMediaSource FromFile(string filePath, string? libraryRoot = null)

@@ -26,7 +26,7 @@ public static class PlaylistManager
             entries.Insert(insertIndex, entry);
         }
 
-        return ReindexByQueueOrder(entries);
+        return ToNewList(entries);
     }
 
     public static IReadOnlyList<PlaylistEntry> MoveUp(IEnumerable<PlaylistEntry> currentEntries, Guid entryId) =>
@@ -38,13 +38,13 @@ public static class PlaylistManager
     public static IReadOnlyList<PlaylistEntry> Remove(IEnumerable<PlaylistEntry> currentEntries, Guid entryId)
     {
         ArgumentNullException.ThrowIfNull(currentEntries);
-        return ReindexByQueueOrder(currentEntries.Where(entry => entry.Id != entryId));
+        return ToNewList(currentEntries.Where(entry => entry.Id != entryId));
     }
 
     public static IReadOnlyList<PlaylistEntry> RemoveCompleted(IEnumerable<PlaylistEntry> currentEntries)
     {
         ArgumentNullException.ThrowIfNull(currentEntries);
-        return ReindexByQueueOrder(currentEntries.Where(entry => !entry.HasBeenPlayed));
+        return ToNewList(currentEntries.Where(entry => !entry.HasBeenPlayed));
     }
 
     public static IReadOnlyList<PlaylistEntry> MarkPlayed(IEnumerable<PlaylistEntry> currentEntries, Guid entryId)
@@ -56,14 +56,14 @@ public static class PlaylistManager
         // An unknown id returns an unchanged copy rather than throwing.
         if (currentIndex < 0)
         {
-            return ReindexByQueueOrder(entries);
+            return ToNewList(entries);
         }
 
         // The sung copy moves to the end, behind every unsung entry.
         var entry = entries[currentIndex] with { HasBeenPlayed = true };
         entries.RemoveAt(currentIndex);
         entries.Add(entry);
-        return ReindexByQueueOrder(entries);
+        return ToNewList(entries);
     }
 
     private static IReadOnlyList<PlaylistEntry> Move(IEnumerable<PlaylistEntry> currentEntries, Guid entryId, int offset)
@@ -74,23 +74,23 @@ public static class PlaylistManager
         var currentIndex = entries.FindIndex(entry => entry.Id == entryId);
         if (currentIndex < 0)
         {
-            return ReindexByQueueOrder(entries);
+            return ToNewList(entries);
         }
 
         // The clamp leaves the first entry on MoveUp and the last on MoveDown where they are.
         var targetIndex = Math.Clamp(currentIndex + offset, 0, entries.Count - 1);
         if (targetIndex == currentIndex)
         {
-            return ReindexByQueueOrder(entries);
+            return ToNewList(entries);
         }
 
         (entries[currentIndex], entries[targetIndex]) = (entries[targetIndex], entries[currentIndex]);
-        return ReindexByQueueOrder(entries);
+        return ToNewList(entries);
     }
 
     /// <summary>
     /// This only copies into a new list, so order is exactly what the caller built.
     /// </summary>
-    private static IReadOnlyList<PlaylistEntry> ReindexByQueueOrder(IEnumerable<PlaylistEntry> entries) =>
+    private static IReadOnlyList<PlaylistEntry> ToNewList(IEnumerable<PlaylistEntry> entries) =>
         entries.ToList();
 }

@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Text;
+
 namespace ZalsaTia.Professional.Core.Search;
 
 public static class SearchTextNormalizer
@@ -9,15 +12,15 @@ public static class SearchTextNormalizer
             return string.Empty;
         }
 
-        var builder = new System.Text.StringBuilder(value.Length);
+        var builder = new StringBuilder(value.Length);
         // FormD splits accented letters into base letter plus combining mark, so dropping marks
         // turns "é" into "E".
-        var decomposed = value.Normalize(System.Text.NormalizationForm.FormD);
+        var decomposed = value.Normalize(NormalizationForm.FormD);
 
         foreach (var character in decomposed)
         {
-            var category = System.Globalization.CharUnicodeInfo.GetUnicodeCategory(character);
-            if (category == System.Globalization.UnicodeCategory.NonSpacingMark)
+            var category = CharUnicodeInfo.GetUnicodeCategory(character);
+            if (category == UnicodeCategory.NonSpacingMark)
             {
                 continue;
             }
@@ -29,7 +32,7 @@ public static class SearchTextNormalizer
                 : ' ');
         }
 
-        return string.Join(' ', builder.ToString().Split(' ', System.StringSplitOptions.RemoveEmptyEntries));
+        return string.Join(' ', builder.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries));
     }
 
     public static IReadOnlyList<string> Tokenize(string value)
@@ -38,6 +41,6 @@ public static class SearchTextNormalizer
         // Blank or punctuation-only input yields no tokens.
         return normalized.Length == 0
             ? Array.Empty<string>()
-            : normalized.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
+            : normalized.Split(' ', StringSplitOptions.RemoveEmptyEntries);
     }
 }
