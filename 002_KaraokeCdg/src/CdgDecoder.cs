@@ -23,7 +23,7 @@ public sealed class CdgDecoder
     public CdgDocument Document { get; }
 
     public int CurrentPacketPosition => _currentPacketPosition;
-    public TimeSpan CurrentTime => TimeSpan.FromSeconds(_currentPacketPosition / 300.0);
+    public TimeSpan CurrentTime => TimeSpan.FromSeconds(_currentPacketPosition / (double)CdgConstants.PacketRate);
 
     public ReadOnlyMemory<byte> PixelIndexes => _pixelIndexes;
     public ReadOnlyMemory<uint> Palette => _palette;
@@ -278,7 +278,7 @@ public sealed class CdgDecoder
         {
             int y = row + tileRow;
 
-            // Masked positions can reach past the 216x300 buffer, and pixels that fall outside it
+            // Masked positions can reach past the 300x216 buffer, and pixels that fall outside it
             // are skipped.
             if (y >= CdgConstants.FullHeight)
             {

@@ -16,7 +16,7 @@ public sealed class CdgDocument
         TotalStreamPackets = totalStreamPackets;
         // Duration counts all 24-byte packets, including skipped ones, at 300 per second. For
         // example, 54,000 packets give 180 seconds.
-        Duration = TimeSpan.FromSeconds(totalStreamPackets / 300.0);
+        Duration = TimeSpan.FromSeconds(totalStreamPackets / (double)CdgConstants.PacketRate);
     }
 
     public IReadOnlyList<CdgPacket> Packets { get; }
