@@ -13,9 +13,8 @@ public sealed class WindowsDisplayCatalog : IDisplayCatalog
         {
             // The device name is the identifier, so a saved choice survives reordering of the
             // list, whereas the "Display N" number follows AllScreens order.
-            var id = screen.DeviceName;
             return new PlaybackDisplay(
-                id,
+                screen.DeviceName,
                 $"Display {index + 1}{(screen.Primary ? " (Primary)" : string.Empty)} - {screen.Bounds.Width}x{screen.Bounds.Height}",
                 screen.Bounds.Left,
                 screen.Bounds.Top,
