@@ -1,3 +1,4 @@
+using Karaoke.Cdg;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -364,8 +365,8 @@ public partial class MainWindow : Window
         // Preview layers, as on the playback display: background, CD+G, video, YouTube, the
         // audio-only title and the next-singer overlay.
         PreviewBackgroundImage.Stretch = Stretch.UniformToFill;
-        PreviewKaraokeImage.Width = 288;
-        PreviewKaraokeImage.Height = 192;
+        PreviewKaraokeImage.Width = CdgConstants.VisibleWidth;
+        PreviewKaraokeImage.Height = CdgConstants.VisibleHeight;
         PreviewKaraokeViewbox.Child = PreviewKaraokeImage;
         PreviewAudioTrackTextBlock.Foreground = Brushes.White;
         PreviewAudioTrackTextBlock.FontSize = 20;

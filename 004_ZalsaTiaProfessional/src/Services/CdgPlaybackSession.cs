@@ -7,7 +7,7 @@ namespace ZalsaTia.Professional.Services;
 
 public sealed class CdgPlaybackSession : IDisposable
 {
-    private const double PacketsPerSecond = 300.0;
+    private const double PacketsPerSecond = CdgConstants.PacketRate;
     private const int MinimumKeyChange = -5;
     private const int MaximumKeyChange = 5;
     private const int MinimumTempoChangePercent = -50;
@@ -246,9 +246,8 @@ public sealed class CdgPlaybackSession : IDisposable
 
     private TimeSpan GetSynchronizedSourceTime()
     {
-        var outputPositionBytes = GetOutputPositionBytes();
         return _playbackClock.GetSourcePosition(
-            outputPositionBytes,
+            GetOutputPositionBytes(),
             _audioPlaybackStream.WaveFormat.AverageBytesPerSecond);
     }
 

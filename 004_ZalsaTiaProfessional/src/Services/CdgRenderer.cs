@@ -8,8 +8,8 @@ namespace ZalsaTia.Professional.Services;
 public sealed class CdgRenderer
 {
     private readonly CdgDecoder _decoder;
-    private readonly byte[] _frameBuffer = new byte[288 * 192 * 4];
-    private readonly WriteableBitmap _bitmap = new(288, 192, 96, 96, PixelFormats.Bgra32, null);
+    private readonly byte[] _frameBuffer = new byte[CdgConstants.VisibleWidth * CdgConstants.VisibleHeight * 4];
+    private readonly WriteableBitmap _bitmap = new(CdgConstants.VisibleWidth, CdgConstants.VisibleHeight, 96, 96, PixelFormats.Bgra32, null);
 
     public CdgRenderer(string cdgPath)
     {
@@ -40,6 +40,6 @@ public sealed class CdgRenderer
         // The whole visible frame is copied every time.
         _decoder.RenderVisibleFrame(_frameBuffer, CdgPixelFormat.Bgra32);
         // The stride is 288 pixels times 4 bytes of BGRA, which is 1152 bytes per row.
-        _bitmap.WritePixels(new Int32Rect(0, 0, 288, 192), _frameBuffer, 288 * 4, 0);
+        _bitmap.WritePixels(new Int32Rect(0, 0, CdgConstants.VisibleWidth, CdgConstants.VisibleHeight), _frameBuffer, CdgConstants.VisibleWidth * 4, 0);
     }
 }

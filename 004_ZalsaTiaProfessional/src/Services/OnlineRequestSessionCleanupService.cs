@@ -31,8 +31,7 @@ public sealed class OnlineRequestSessionCleanupService
 
     public void Clear(AppSettings settings)
     {
-        var previousBackground = settings.OnlineRequests.PreviousPlaybackBackgroundImagePath;
-        settings.PlaybackBackgroundImagePath = previousBackground;
+        settings.PlaybackBackgroundImagePath = settings.OnlineRequests.PreviousPlaybackBackgroundImagePath;
         // Only host preferences carry over. The session id, token, responder URL and expiry are
         // left at their defaults.
         settings.OnlineRequests = new OnlineRequestSettings
