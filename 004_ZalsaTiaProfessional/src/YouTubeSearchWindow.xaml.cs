@@ -13,8 +13,8 @@ namespace ZalsaTia.Professional;
 public partial class YouTubeSearchWindow : Window
 {
     private readonly ObservableCollection<YouTubeVideoSearchResult> _results = new();
-    private readonly System.Action<YouTubeVideoSearchResult, string> _addPlaylistEntry;
-    private readonly System.Func<IReadOnlyList<string>> _getKnownSingers;
+    private readonly Action<YouTubeVideoSearchResult, string> _addPlaylistEntry;
+    private readonly Func<IReadOnlyList<string>> _getKnownSingers;
     private readonly YouTubeHtmlSearchService _youTubeSearchService = new();
     private readonly YouTubeSessionService _youTubeSessionService = new();
     private readonly YouTubePlayerController _previewPlayer;
@@ -23,8 +23,8 @@ public partial class YouTubeSearchWindow : Window
     private bool _isYouTubeSignedIn;
 
     public YouTubeSearchWindow(
-        System.Action<YouTubeVideoSearchResult, string> addPlaylistEntry,
-        System.Func<IReadOnlyList<string>> getKnownSingers,
+        Action<YouTubeVideoSearchResult, string> addPlaylistEntry,
+        Func<IReadOnlyList<string>> getKnownSingers,
         string initialSearchText = "",
         string initialSingerName = "")
     {
@@ -132,7 +132,7 @@ public partial class YouTubeSearchWindow : Window
                 await RefreshYouTubeSessionStateAsync();
                 StatusTextBlock.Text = "Signed out of YouTube.";
             }
-            catch (System.Exception innerException)
+            catch (Exception innerException)
             {
                 StatusTextBlock.Text = innerException.Message;
             }
@@ -167,7 +167,7 @@ public partial class YouTubeSearchWindow : Window
         Close();
     }
 
-    private void Window_Closed(object sender, System.EventArgs e)
+    private void Window_Closed(object sender, EventArgs e)
     {
         // Reset runs before Dispose so playback stops while the player is still usable.
         _previewPlayer.Reset();
@@ -215,7 +215,7 @@ public partial class YouTubeSearchWindow : Window
                 ResultsDataGrid.SelectedItem = _results[0];
             }
         }
-        catch (System.Exception innerException)
+        catch (Exception innerException)
         {
             StatusTextBlock.Text = innerException.Message;
         }
@@ -275,7 +275,7 @@ public partial class YouTubeSearchWindow : Window
             return trimmed;
         }
 
-        if (!trimmed.Contains("karaoke", System.StringComparison.OrdinalIgnoreCase))
+        if (!trimmed.Contains("karaoke", StringComparison.OrdinalIgnoreCase))
         {
             return $"{trimmed} Karaoke";
         }
@@ -290,8 +290,8 @@ public partial class YouTubeSearchWindow : Window
             return false;
         }
 
-        return title.Contains("karaoke", System.StringComparison.OrdinalIgnoreCase) ||
-            title.Contains("lyrics", System.StringComparison.OrdinalIgnoreCase);
+        return title.Contains("karaoke", StringComparison.OrdinalIgnoreCase) ||
+            title.Contains("lyrics", StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool TryCreateDirectYouTubeResult(string input, out YouTubeVideoSearchResult result)
@@ -321,7 +321,7 @@ public partial class YouTubeSearchWindow : Window
     private static bool TryExtractYouTubeVideoId(string text, out string videoId)
     {
         videoId = string.Empty;
-        if (!System.Uri.TryCreate(text.Trim(), System.UriKind.Absolute, out var uri))
+        if (!Uri.TryCreate(text.Trim(), UriKind.Absolute, out var uri))
         {
             return false;
         }
@@ -329,12 +329,12 @@ public partial class YouTubeSearchWindow : Window
         var host = uri.Host.TrimStart('.').ToLowerInvariant();
         if (host == "youtu.be")
         {
-            videoId = uri.AbsolutePath.Trim('/').Split('/', System.StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? string.Empty;
+            videoId = uri.AbsolutePath.Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? string.Empty;
             return IsValidYouTubeVideoId(videoId);
         }
 
-        if (!host.EndsWith("youtube.com", System.StringComparison.OrdinalIgnoreCase) &&
-            !host.EndsWith("youtube-nocookie.com", System.StringComparison.OrdinalIgnoreCase))
+        if (!host.EndsWith("youtube.com", StringComparison.OrdinalIgnoreCase) &&
+            !host.EndsWith("youtube-nocookie.com", StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
@@ -345,7 +345,7 @@ public partial class YouTubeSearchWindow : Window
             return true;
         }
 
-        var segments = uri.AbsolutePath.Split('/', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries);
+        var segments = uri.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (segments.Length >= 2 && segments[0] is "shorts" or "embed" or "live")
         {
             videoId = segments[1];
@@ -361,7 +361,7 @@ public partial class YouTubeSearchWindow : Window
     /// </summary>
     private static string GetQueryValue(string query, string key)
     {
-        foreach (var pair in query.TrimStart('?').Split('&', System.StringSplitOptions.RemoveEmptyEntries))
+        foreach (var pair in query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
         {
             var parts = pair.Split('=', 2);
             if (parts.Length != 2)
@@ -369,9 +369,9 @@ public partial class YouTubeSearchWindow : Window
                 continue;
             }
 
-            if (string.Equals(System.Uri.UnescapeDataString(parts[0]), key, System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(Uri.UnescapeDataString(parts[0]), key, StringComparison.OrdinalIgnoreCase))
             {
-                return System.Uri.UnescapeDataString(parts[1].Replace("+", " "));
+                return Uri.UnescapeDataString(parts[1].Replace("+", " "));
             }
         }
 

@@ -81,7 +81,7 @@ public partial class YouTubeSignInWindow : Window
     /// The handler is removed and about:blank is loaded so the page stops running once the window
     /// closes.
     /// </summary>
-    protected override void OnClosed(System.EventArgs e)
+    protected override void OnClosed(EventArgs e)
     {
         if (SignInWebView.CoreWebView2 != null)
         {

@@ -56,7 +56,7 @@ public static class AudioOutputDeviceService
         for (var deviceNumber = 0; deviceNumber < WaveOut.DeviceCount; deviceNumber++)
         {
             var capabilities = WaveOut.GetCapabilities(deviceNumber);
-            if (string.Equals(capabilities.ProductName, preferredDeviceName, System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(capabilities.ProductName, preferredDeviceName, StringComparison.OrdinalIgnoreCase))
             {
                 return deviceNumber;
             }
