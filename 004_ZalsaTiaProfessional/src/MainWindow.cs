@@ -153,7 +153,7 @@ public partial class MainWindow : Window
                     return false;
                 }
 
-                MasterVolumeSlider.Value = request.Volume.Value;
+                MasterVolumeSlider.Value = volume;
                 break;
             case "move-up":
             case "move-down":
@@ -224,14 +224,14 @@ public partial class MainWindow : Window
                     // The insert point is the first played entry in the list after removal. When
                     // nothing has been played, the songs go to the very end. This relies on played
                     // entries sitting after the unplayed ones.
-                    var playedCount = _playlistEntries.ToList().FindIndex(item => item.HasBeenPlayed);
-                    if (playedCount < 0)
+                    var insertIndex = _playlistEntries.ToList().FindIndex(item => item.HasBeenPlayed);
+                    if (insertIndex < 0)
                     {
-                        playedCount = _playlistEntries.Count;
+                        insertIndex = _playlistEntries.Count;
                     }
                     foreach (var skippedEntry in skippedEntries)
                     {
-                        _playlistEntries.Insert(playedCount++, skippedEntry);
+                        _playlistEntries.Insert(insertIndex++, skippedEntry);
                     }
 
                     // Renumber before saving so the stored playlist and the remote see positions
