@@ -16,10 +16,10 @@ public partial class DatabaseWindow : Window
     private readonly ObservableCollection<LibraryFolderEntry> _libraryFolders = [];
     private readonly List<NamingConventionOption> _namingConventionOptions =
     [
-        new("artist-title", "Artist - Title"),
-        new("title-artist", "Title - Artist"),
-        new("songid-artist-title", "Song ID - Artist - Title"),
-        new("songid-title-artist", "Song ID - Title - Artist")
+        new(LibraryNamingConvention.ArtistTitle, "Artist - Title"),
+        new(LibraryNamingConvention.TitleArtist, "Title - Artist"),
+        new(LibraryNamingConvention.SongIdArtistTitle, "Song ID - Artist - Title"),
+        new(LibraryNamingConvention.SongIdTitleArtist, "Song ID - Title - Artist")
     ];
     private bool _isBusy;
     /// <summary>
@@ -52,7 +52,7 @@ public partial class DatabaseWindow : Window
         DatabaseSelectorComboBox.ItemsSource = _databaseProfiles;
         LibraryFoldersListBox.ItemsSource = _libraryFolders;
         NamingConventionComboBox.ItemsSource = _namingConventionOptions;
-        NamingConventionComboBox.SelectedValue = "artist-title";
+        NamingConventionComboBox.SelectedValue = LibraryNamingConvention.ArtistTitle;
         SelectLastUsedDatabase();
         UpdateTrackCountDisplay();
         UpdateButtonState();

@@ -17,22 +17,22 @@ public partial class FileRenamerWindow : Window
     private readonly ObservableCollection<FileRenamePreviewItem> _previewItems = [];
     private readonly List<FileRenameFormatOption> _sourceFormats =
     [
-        new() { Value = "artist-title", DisplayName = "Artist - Title" },
-        new() { Value = "title-artist", DisplayName = "Title - Artist" },
-        new() { Value = "songid-artist-title", DisplayName = "Song ID - Artist - Title" },
-        new() { Value = "songid-title-artist", DisplayName = "Song ID - Title - Artist" },
-        new() { Value = "artist-title-tag", DisplayName = "Artist - Title - Tag" },
-        new() { Value = "title-artist-tag", DisplayName = "Title - Artist - Tag" },
-        new() { Value = "songid-artist-title-tag", DisplayName = "Song ID - Artist - Title - Tag" },
-        new() { Value = "songid-title-artist-tag", DisplayName = "Song ID - Title - Artist - Tag" },
+        new() { Value = LibraryNamingConvention.ArtistTitle, DisplayName = "Artist - Title" },
+        new() { Value = LibraryNamingConvention.TitleArtist, DisplayName = "Title - Artist" },
+        new() { Value = LibraryNamingConvention.SongIdArtistTitle, DisplayName = "Song ID - Artist - Title" },
+        new() { Value = LibraryNamingConvention.SongIdTitleArtist, DisplayName = "Song ID - Title - Artist" },
+        new() { Value = LibraryNamingConvention.ArtistTitleTag, DisplayName = "Artist - Title - Tag" },
+        new() { Value = LibraryNamingConvention.TitleArtistTag, DisplayName = "Title - Artist - Tag" },
+        new() { Value = LibraryNamingConvention.SongIdArtistTitleTag, DisplayName = "Song ID - Artist - Title - Tag" },
+        new() { Value = LibraryNamingConvention.SongIdTitleArtistTag, DisplayName = "Song ID - Title - Artist - Tag" },
         new() { Value = OtherFormat, DisplayName = "Other format" }
     ];
     private readonly List<FileRenameFormatOption> _targetFormats =
     [
-        new() { Value = "artist-title", DisplayName = "Artist - Title" },
-        new() { Value = "title-artist", DisplayName = "Title - Artist" },
-        new() { Value = "songid-artist-title", DisplayName = "Song ID - Artist - Title" },
-        new() { Value = "songid-title-artist", DisplayName = "Song ID - Title - Artist" }
+        new() { Value = LibraryNamingConvention.ArtistTitle, DisplayName = "Artist - Title" },
+        new() { Value = LibraryNamingConvention.TitleArtist, DisplayName = "Title - Artist" },
+        new() { Value = LibraryNamingConvention.SongIdArtistTitle, DisplayName = "Song ID - Artist - Title" },
+        new() { Value = LibraryNamingConvention.SongIdTitleArtist, DisplayName = "Song ID - Title - Artist" }
     ];
     private readonly List<PositionOption> _songIdPositions =
     [
@@ -69,8 +69,8 @@ public partial class FileRenamerWindow : Window
         CustomArtistPositionComboBox.ItemsSource = _positions;
         CustomTitlePositionComboBox.ItemsSource = _positions;
 
-        SourceFormatComboBox.SelectedValue = "artist-title";
-        TargetFormatComboBox.SelectedValue = "artist-title";
+        SourceFormatComboBox.SelectedValue = LibraryNamingConvention.ArtistTitle;
+        TargetFormatComboBox.SelectedValue = LibraryNamingConvention.ArtistTitle;
         DelimiterTextBox.Text = " - ";
         IncludeTagCheckBox.IsChecked = false;
         TargetTagTextBox.Text = string.Empty;
@@ -240,8 +240,8 @@ public partial class FileRenamerWindow : Window
 
         foreach (var item in _renameService.BuildPreview(
                      _selectedFolderPath,
-                     SourceFormatComboBox.SelectedValue as string ?? "artist-title",
-                     TargetFormatComboBox.SelectedValue as string ?? "artist-title",
+                     SourceFormatComboBox.SelectedValue as string ?? LibraryNamingConvention.ArtistTitle,
+                     TargetFormatComboBox.SelectedValue as string ?? LibraryNamingConvention.ArtistTitle,
                      DelimiterTextBox.Text,
                      IncludeTagCheckBox.IsChecked == true,
                      TargetTagTextBox.Text,
@@ -319,7 +319,7 @@ public partial class FileRenamerWindow : Window
         // variants. The Include tag checkbox controls the tag instead.
         _renameService.RecalculatePreviewItem(
             item,
-            TargetFormatComboBox.SelectedValue as string ?? "artist-title",
+            TargetFormatComboBox.SelectedValue as string ?? LibraryNamingConvention.ArtistTitle,
             IncludeTagCheckBox.IsChecked == true,
             TargetTagTextBox.Text);
     }

@@ -109,7 +109,7 @@ public sealed class AppSettings
                     .Select(folder => new LibraryFolderEntry
                     {
                         FolderPath = NormalizePath(folder),
-                        NamingConvention = "artist-title"
+                        NamingConvention = LibraryNamingConvention.ArtistTitle
                     })
                     .GroupBy(folder => folder.FolderPath, StringComparer.OrdinalIgnoreCase)
                     .Select(folderGroup => folderGroup.First())

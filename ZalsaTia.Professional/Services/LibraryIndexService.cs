@@ -87,7 +87,7 @@ CREATE TABLE IF NOT EXISTS track_comments (
         return ScanFolder(new LibraryFolderEntry
         {
             FolderPath = rootPath,
-            NamingConvention = "artist-title"
+            NamingConvention = LibraryNamingConvention.ArtistTitle
         });
     }
 
@@ -161,7 +161,7 @@ CREATE TABLE IF NOT EXISTS track_comments (
         return RefreshFolders(rootPaths.Select(rootPath => new LibraryFolderEntry
         {
             FolderPath = rootPath,
-            NamingConvention = "artist-title"
+            NamingConvention = LibraryNamingConvention.ArtistTitle
         }));
     }
 
@@ -196,7 +196,7 @@ CREATE TABLE IF NOT EXISTS track_comments (
         return CountTracksForFolders(rootPaths.Select(rootPath => new LibraryFolderEntry
         {
             FolderPath = rootPath,
-            NamingConvention = "artist-title"
+            NamingConvention = LibraryNamingConvention.ArtistTitle
         }));
     }
 
@@ -232,7 +232,7 @@ CREATE TABLE IF NOT EXISTS track_comments (
         return RefreshFolders(rootPaths.Select(rootPath => new LibraryFolderEntry
         {
             FolderPath = rootPath,
-            NamingConvention = "artist-title"
+            NamingConvention = LibraryNamingConvention.ArtistTitle
         }), progress);
     }
 
@@ -916,7 +916,7 @@ VALUES (@filePath, @fileName, @artist, @title);";
         {
             // "Bohemian Rhapsody - Queen" gives artist "Queen" and title "Bohemian Rhapsody". Any
             // further parts are joined back into the artist.
-            case "title-artist":
+            case LibraryNamingConvention.TitleArtist:
                 if (parts.Length >= 2)
                 {
                     return (string.Join(" - ", parts.Skip(1)), parts[0]);
@@ -925,7 +925,7 @@ VALUES (@filePath, @fileName, @artist, @title);";
 
             // The first part is an ID and is dropped. "SC101 - Queen - We Will - Rock You" gives
             // artist "Queen" and title "We Will - Rock You".
-            case "songid-artist-title":
+            case LibraryNamingConvention.SongIdArtistTitle:
                 if (parts.Length >= 3)
                 {
                     return (parts[1], string.Join(" - ", parts.Skip(2)));
@@ -934,7 +934,7 @@ VALUES (@filePath, @fileName, @artist, @title);";
 
             // "SC101 - Bohemian Rhapsody - Queen" gives title "Bohemian Rhapsody" and artist
             // "Queen".
-            case "songid-title-artist":
+            case LibraryNamingConvention.SongIdTitleArtist:
                 if (parts.Length >= 3)
                 {
                     return (string.Join(" - ", parts.Skip(2)), parts[1]);
