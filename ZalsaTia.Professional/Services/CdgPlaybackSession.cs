@@ -7,7 +7,6 @@ namespace ZalsaTia.Professional.Services;
 
 public sealed class CdgPlaybackSession : IDisposable
 {
-    private const double PacketsPerSecond = CdgConstants.PacketRate;
     private const int MinimumKeyChange = -5;
     private const int MaximumKeyChange = 5;
     private const int MinimumTempoChangePercent = -50;
@@ -220,7 +219,7 @@ public sealed class CdgPlaybackSession : IDisposable
 
         // Lyric graphics advance at 300 packets per second, so 12.5 seconds of source audio maps
         // to packet 3750.
-        var targetPacket = (int)Math.Round(GetSynchronizedSourceTime().TotalSeconds * PacketsPerSecond);
+        var targetPacket = (int)Math.Round(GetSynchronizedSourceTime().TotalSeconds * CdgConstants.PacketRate);
         _renderer?.SeekToPacket(targetPacket);
     }
 
